@@ -973,12 +973,12 @@ namespace Lanrilor.Bcf.Core
             {
                 if (!IsLanrilorLabel(label)) continue;
                 var separator = label.IndexOf('=');
-                // Everything before index 6 is the prefix. A separator at index 6 or earlier means
-                // an empty name or no '=' at all, so the label is skipped.
-                if (separator <= 6) continue;
+                // Everything before index 9 is the "LANRILOR." prefix. A separator at index 9 or
+                // earlier means an empty name or no '=' at all, so the label is skipped.
+                if (separator <= 9) continue;
                 // For a name part "Lot" and value "  B2 ", the Lot field becomes "B2". Unknown
                 // names are ignored, and a later duplicate overwrites an earlier one.
-                var name = label.Substring(6, separator - 6);
+                var name = label.Substring(9, separator - 9);
                 var value = label.Substring(separator + 1).Trim();
                 if (string.Equals(name, "Zone", StringComparison.OrdinalIgnoreCase)) topic.Zone = value;
                 else if (string.Equals(name, "Lot", StringComparison.OrdinalIgnoreCase)) topic.Lot = value;

@@ -34,8 +34,8 @@ namespace Lanrilor.Bcf.Core
         public static BcfProjectStore ToLocalStore(PortalBcfRemoteSnapshot snapshot, string projectName, LanrilorHostKind host)
         {
             var context = host == LanrilorHostKind.AutoCad2D
-                ? LanrilorTopicContextKind.Plan2D
-                : LanrilorTopicContextKind.Model3D;
+                ? LanrilorTopicContextKind.TwoDimensional
+                : LanrilorTopicContextKind.ThreeDimensional;
             return CreateLocalStore(snapshot, projectName, context);
         }
 
@@ -140,7 +140,7 @@ namespace Lanrilor.Bcf.Core
         private static bool Matches(PortalBcfRemoteTopic topic, LanrilorTopicContextKind context)
         {
             return string.Equals(topic?.contextKind, "2d", StringComparison.OrdinalIgnoreCase)
-                == (context == LanrilorTopicContextKind.Plan2D);
+                == (context == LanrilorTopicContextKind.TwoDimensional);
         }
 
         /// <summary>
@@ -208,11 +208,11 @@ namespace Lanrilor.Bcf.Core
             {
                 LanrilorTopicContext.Mark(topic,
                     string.Equals(source.contextKind, "2d", StringComparison.OrdinalIgnoreCase)
-                        ? LanrilorTopicContextKind.Plan2D
-                        : LanrilorTopicContextKind.Model3D,
+                        ? LanrilorTopicContextKind.TwoDimensional
+                        : LanrilorTopicContextKind.ThreeDimensional,
                     string.Equals(source.contextKind, "2d", StringComparison.OrdinalIgnoreCase)
                         ? LanrilorHostKind.AutoCad2D
-                        : LanrilorHostKind.Navisworks);
+                        : LanrilorHostKind.Navisworks3D);
             }
             return topic;
         }
