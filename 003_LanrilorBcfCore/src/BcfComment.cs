@@ -32,7 +32,8 @@ namespace Lanrilor.Bcf.Core
 
         public override string ToString()
         {
-            return Author + " — " + Text;
+            // Shown as is by the comment lists that bind BcfComment objects directly.
+            return Date.ToLocalTime().ToString("dd/MM/yyyy HH:mm") + " · " + Author + " : " + Text;
         }
     }
 
@@ -49,11 +50,6 @@ namespace Lanrilor.Bcf.Core
         /// </summary>
         public string LocalFile { get; set; } = string.Empty;
         public long ByteLength { get; set; }
-
-        public override string ToString()
-        {
-            return FileName;
-        }
     }
 
     /// <summary>

@@ -42,11 +42,6 @@ namespace Lanrilor.Bcf.Core
         public List<BcfColoringGroup> Coloring { get; set; } = new List<BcfColoringGroup>();
         [XmlArrayItem("Plane")]
         public List<BcfClippingPlane> ClippingPlanes { get; set; } = new List<BcfClippingPlane>();
-
-        public override string ToString()
-        {
-            return DisplayName;
-        }
     }
 
     /// <summary>
