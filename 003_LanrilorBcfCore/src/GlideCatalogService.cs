@@ -90,7 +90,7 @@ namespace Lanrilor.Bcf.Core
         {
             Require(ProjectsPath, "Projects.csv");
             // Id comes from the Row ID column, else Project/ID. A project is archived when the
-            // flag column reads true, 1 or yes, or when the status text contains "archive" in any
+            // flag column reads true, 1 or yes, or when the status text contains "archiv" in any
             // case, so "Archivée" counts. Rows without a title are dropped, and repeated Id|Title
             // pairs, compared ignoring case, keep their first row. Active projects come first
             // because false sorts before true, then titles in current-culture order.
@@ -103,7 +103,7 @@ namespace Lanrilor.Bcf.Core
                     ImageUrl = Get(row, "Image"),
                     Status = Get(row, "Archived/Text"),
                     Archived = IsTrue(Get(row, "Archived/true/false"))
-                        || Get(row, "Archived/Text").IndexOf("archive",
+                        || Get(row, "Archived/Text").IndexOf("archiv",
                             StringComparison.OrdinalIgnoreCase) >= 0,
                     DeclaredModels = Get(row, "Packages (dev)/All Package Models")
                 })
