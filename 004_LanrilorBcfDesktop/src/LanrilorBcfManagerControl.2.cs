@@ -243,6 +243,35 @@ namespace Lanrilor.Bcf.Desktop
             return border;
         }
 
+        // Command bar handlers. Each one runs its core method through the shared operation gate;
+        // the commands that replace the editor's topic or write the register out first settle
+        // unsaved edits through RunAfterPendingChangesAsync.
+        private Task ToggleSession() => RunAfterPendingChangesAsync(ToggleSessionCoreAsync, "Connexion impossible", "Connexion à LANRILOR…", "changer de compte");
+        private void CheckForUpdates(bool notifyIfCurrent) { _ = CheckForUpdatesCoreAsync(notifyIfCurrent); }
+        private Task RefreshFromCurrentDocumentAsync() => RefreshHostContextAsync("actualisation manuelle");
+        private Task SynchronizeRegistryAsync() => SynchronizeAsync();
+        private Task CreateNewTopicAsync() => RunAfterPendingChangesAsync(CreateTopicCoreAsync, "Création du sujet impossible", "Création du sujet…", "créer un sujet");
+        private Task ReadThirdPartyBcfAsync() => RunOperationAsync(OpenThirdPartyBcfCoreAsync, "Lecture du BCF impossible", "Ouverture du BCF tiers…");
+        private Task PublishModelsAsync() => RunOperationAsync(PublishModelsCoreAsync, "Publication des maquettes impossible", "Publication des maquettes…");
+        private Task BulkEditSelectedTopicsAsync() => RunAfterPendingChangesAsync(EditSelectionCoreAsync, "Modification groupée impossible", "Modification de la sélection…", "modifier la sélection");
+        private Task ExportRegisterAsync() => RunAfterPendingChangesAsync(ExportBcfCoreAsync, "Export impossible", "Export du registre BCF…", "exporter le registre");
+        private Task ShowDailyReport() => RunAfterPendingChangesAsync(GenerateReportCoreAsync, "Compte rendu impossible", "Préparation du compte rendu…", "préparer le compte rendu");
+        private Task SaveRegisterAsync() => RunAfterPendingChangesAsync(SaveRegisterCoreAsync, "Envoi impossible", "Envoi des modifications…", "envoyer les modifications");
+
+        /// <summary>
+        /// The host opens its own tools; a failure is shown in a message box, as for attachments.
+        /// </summary>
+        private void ShowAdditionalTools()
+        {
+            try
+            {
+                (_host as ILanrilorAdditionalToolsHost)?.OpenAdditionalTools();
+            }
+            catch (Exception exception)
+            {
+                ShowMessage(exception.Message, "Outils indisponibles", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            }
+        }
 
         /// <summary>
         /// Gives the three pane buttons equal star-sized columns. The strip starts collapsed;

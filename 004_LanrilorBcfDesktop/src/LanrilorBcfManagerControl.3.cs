@@ -167,8 +167,8 @@ namespace Lanrilor.Bcf.Desktop
             media.Children.Add(_viewpoints);
             var viewActions = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
             // The label and tooltip of the capture button change only when the host kind is Revit.
-            _addViewButton = Primary(_host.HostKind == LanrilorHostKind.Revit ? "+ Ajouter la vue Revit actuelle" : "+ Ajouter la vue actuelle", async (_, __) => await RunAfterPendingChangesAsync(CaptureForSelectedCoreAsync, "Ajout de vue impossible", "Capture de la vue…", "ajouter une vue"));
-            _addViewButton.ToolTip = _host.HostKind == LanrilorHostKind.Revit ? "Ouvrez le plan, la coupe, l'élévation ou la vue 3D à associer, puis cliquez ici." : "Affichez la vue à associer au sujet, puis cliquez ici.";
+            _addViewButton = Primary(_host.HostKind == LanrilorHostKind.Revit3D ? "+ Ajouter la vue Revit actuelle" : "+ Ajouter la vue actuelle", async (_, __) => await RunAfterPendingChangesAsync(CaptureForSelectedCoreAsync, "Ajout de vue impossible", "Capture de la vue…", "ajouter une vue"));
+            _addViewButton.ToolTip = _host.HostKind == LanrilorHostKind.Revit3D ? "Ouvrez le plan, la coupe, l'élévation ou la vue 3D à associer, puis cliquez ici." : "Affichez la vue à associer au sujet, puis cliquez ici.";
             _replaceCaptureButton = Secondary("Remplacer la capture", async (_, __) => await RunAfterPendingChangesAsync(ReplaceCaptureCoreAsync, "Remplacement impossible", "Remplacement de la capture…", "remplacer la capture"));
             _importDocumentViewButton = Secondary("+ Ajouter un document comme vue", async (_, __) => await RunAfterPendingChangesAsync(ImportDocumentViewCoreAsync, "Import du document impossible", "Préparation de la vue documentaire…", "ajouter un document comme vue"));
             _importDocumentViewButton.ToolTip = "Image PNG/JPEG ou une page PDF (20 Mio maximum). Vue secondaire illustrative, sans caméra, distincte d'une pièce jointe de commentaire.";

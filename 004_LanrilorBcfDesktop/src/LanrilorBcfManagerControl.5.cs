@@ -68,7 +68,7 @@ namespace Lanrilor.Bcf.Desktop
         /// "a"] becomes ["a", "b"]. The text is set even when it is not in the list, because the
         /// box accepts free text.
         /// </summary>
-        private static void SetEditableItems(ComboBox box, IEnumerable<string> values, string preferredValue)
+        internal static void SetEditableItems(ComboBox box, IEnumerable<string> values, string preferredValue)
         {
             box.Items.Clear();
             foreach (string value in (values ?? Enumerable.Empty<string>())
@@ -124,10 +124,10 @@ namespace Lanrilor.Bcf.Desktop
         {
             BcfPlanProgress progress = BcfTopicFacts.PlanProgress(topic);
             return _filterPlan.Matches(filter => filter == "Finalisés"
-                ? progress == BcfPlanProgress.Located
+                ? progress == BcfPlanProgress.Finalized
                 : filter == "À finaliser"
-                    ? progress == BcfPlanProgress.PendingLocation
-                    : filter == "Non repérés" && progress == BcfPlanProgress.NotLocated);
+                    ? progress == BcfPlanProgress.ToFinalize
+                    : filter == "Non repérés" && progress == BcfPlanProgress.Missing);
         }
 
         private bool MatchesCommentFilter(BcfTopic topic)
@@ -169,7 +169,7 @@ namespace Lanrilor.Bcf.Desktop
             {
                 string topicContext = topic == null
                     ? string.Empty
-                    : LanrilorTopicContext.Get(topic) == LanrilorTopicContextKind.Drawing2D ? "Vue 2D" : "Vue 3D";
+                    : LanrilorTopicContext.Get(topic) == LanrilorTopicContextKind.TwoDimensional ? "Vue 2D" : "Vue 3D";
                 // The index is padded to three digits; index 7 shows as "#007 — " followed by the
                 // title.
                 _topicHeading.Text = topic == null ? "Sélectionnez un sujet" : "#" + topic.Index.ToString("000") + " — " + topic.Title;

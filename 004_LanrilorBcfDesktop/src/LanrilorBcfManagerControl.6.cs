@@ -184,8 +184,8 @@ namespace Lanrilor.Bcf.Desktop
         }
 
         /// <summary>
-        /// Called once the portal has published a comment contribution. It copies the portal
-        /// comment id and extensions onto the matching local comment and persists the result.
+        /// Called once the portal has published a comment contribution. It copies the portal's
+        /// modification stamp onto the matching local comment and persists the result.
         /// </summary>
         private void CommentContributionPublished(string topicId, PortalBcfRemoteComment comment)
         {
@@ -200,19 +200,14 @@ namespace Lanrilor.Bcf.Desktop
                 var topic = _store?.Topics.FirstOrDefault(candidate =>
                     string.Equals(candidate.Guid, topicId, StringComparison.Ordinal));
                 if (topic == null) return;
-                // The local comment is matched by the AppComment Guid first and, failing that, by
-                // the OcComment Guid.
-                var local = (comment.AppComment == null ? null : topic.Comments.FirstOrDefault(candidate =>
-                    string.Equals(candidate.Guid, comment.AppComment.Guid, StringComparison.Ordinal)))
-                    ?? (comment.OcComment == null ? null : topic.Comments.FirstOrDefault(candidate =>
-                        string.Equals(candidate.Guid, comment.OcComment.Guid, StringComparison.Ordinal)));
+                // The portal comment id is the local comment Guid, sent as id when it was created.
+                var local = topic.Comments.FirstOrDefault(candidate =>
+                    string.Equals(candidate.Guid, comment.id, StringComparison.Ordinal));
                 if (local == null) return;
-                local.PortalCommentId = comment.Id;
-                // Extensions come from AppComment, else from OcComment, else the local values are
-                // kept, so a reply without extensions never clears them.
-                local.ExtensionsById = comment.AppComment?.ExtensionsById
-                    ?? comment.OcComment?.ExtensionsById
-                    ?? local.ExtensionsById;
+                // The portal's modification stamp replaces the local one, so the next edit or
+                // deletion sends the stamp the portal expects; a reply without one keeps the local
+                // value.
+                local.ModifiedDate = PortalBcfMapping.ToLocalComment(comment).ModifiedDate ?? local.ModifiedDate;
                 SaveLocalStore();
             }));
         }

@@ -273,13 +273,6 @@ namespace Lanrilor.Bcf.Desktop
             }
         }
 
-        private static LanrilorTopicContextKind HostContext(LanrilorHostKind host)
-        {
-            // Only `LanrilorHostKind.Acc` maps to the Acc context. Every other host value falls back
-            // to Gsc.
-            return host == LanrilorHostKind.Acc ? LanrilorTopicContextKind.Acc : LanrilorTopicContextKind.Gsc;
-        }
-
         private static bool MatchesFilter(LanrilorCheckedFilterControl filter, string value)
         {
             return filter.Matches(value);
@@ -739,7 +732,7 @@ namespace Lanrilor.Bcf.Desktop
             }
         }
 
-        private static string StatusValue(string value)
+        internal static string StatusValue(string value)
         {
             // Reverse of `StatusLabel`. Values that are not known labels, including null, are
             // returned as given, so stored values survive a round trip.
@@ -767,7 +760,7 @@ namespace Lanrilor.Bcf.Desktop
             }
         }
 
-        private static string PriorityValue(string value)
+        internal static string PriorityValue(string value)
         {
             // Reverse of `PriorityLabel`. Unknown input, including null, is returned unchanged.
             switch (value)

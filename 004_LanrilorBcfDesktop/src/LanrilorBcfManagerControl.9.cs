@@ -71,6 +71,21 @@ namespace Lanrilor.Bcf.Desktop
 
         #region View models
 
+        private enum AdaptivePane
+        {
+            Subjects,
+            Form,
+            Media
+        }
+
+        private enum SyncVisualState
+        {
+            Waiting,
+            Working,
+            Ready,
+            Error
+        }
+
         private sealed class TopicRow
         {
             public TopicRow(BcfTopic topic, bool unread = false)
@@ -82,11 +97,11 @@ namespace Lanrilor.Bcf.Desktop
             public bool Unread { get; }
             public BcfTopic Topic { get; }
             /// <summary>
-            /// The index is padded to three digits, so index 7 in a Flat2D context gives "#007 ·
+            /// The index is padded to three digits, so index 7 in a 2D context gives "#007 ·
             /// 2D", and every other context kind gives " · 3D". An index above 999 prints all its
             /// digits.
             /// </summary>
-            public string Number => "#" + Topic.Index.ToString("000") + (LanrilorTopicContext.Get(Topic) == LanrilorTopicContextKind.Flat2D ? " · 2D" : " · 3D");
+            public string Number => "#" + Topic.Index.ToString("000") + (LanrilorTopicContext.Get(Topic) == LanrilorTopicContextKind.TwoDimensional ? " · 2D" : " · 3D");
             public string Title => Topic.Title;
 
             public string Meta
@@ -108,14 +123,14 @@ namespace Lanrilor.Bcf.Desktop
             {
                 get
                 {
-                    // Every progress value other than Unlocated and ToComplete is shown as
+                    // Every progress value other than Missing and ToFinalize is shown as
                     // finalised.
                     switch (BcfTopicFacts.PlanProgress(Topic))
                     {
-                        case BcfPlanProgress.Unlocated:
+                        case BcfPlanProgress.Missing:
                             return "— Non repéré";
 
-                        case BcfPlanProgress.ToComplete:
+                        case BcfPlanProgress.ToFinalize:
                             return "● À finaliser";
 
                         default:
@@ -133,10 +148,10 @@ namespace Lanrilor.Bcf.Desktop
                     // read, not taken from a static field.
                     switch (BcfTopicFacts.PlanProgress(Topic))
                     {
-                        case BcfPlanProgress.Unlocated:
+                        case BcfPlanProgress.Missing:
                             return LanrilorMuted;
 
-                        case BcfPlanProgress.ToComplete:
+                        case BcfPlanProgress.ToFinalize:
                             return LanrilorOrange;
 
                         default:
