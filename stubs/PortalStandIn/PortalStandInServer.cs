@@ -47,7 +47,7 @@ namespace PortalStandIn
         /// <summary>root holds seed.json, metronome/ and the plan previews (default: beside this assembly); dataFolder is optional.</summary>
         public PortalStandInServer(string root = null, string dataFolder = null)
         {
-            _root = root ?? Path.GetDirectoryName(typeof(PortalStandInServer).Assembly.Location);
+            _root = root ?? Path.GetDirectoryName(new Uri(typeof(PortalStandInServer).Assembly.CodeBase).LocalPath);
             _data = string.IsNullOrWhiteSpace(dataFolder) ? null : Path.GetFullPath(dataFolder);
             _seed = (J)Json.DeserializeObject(File.ReadAllText(Path.Combine(_root, "seed.json"), Encoding.UTF8));
             var statePath = _data == null ? null : Path.Combine(_data, "state.json");
