@@ -156,7 +156,8 @@ namespace PortalStandIn
                 var token = BearerToken(context);
                 var session = token == null ? null : Obj(Obj(_state, "sessions"), token, false);
                 if (session == null || Date(S(session, "expiresAt")) <= DateTime.UtcNow) throw new Refusal(401, "Session expirée — reconnectez-vous.");
-                Obj(_state, "sessions").Remove(token);
+                // The renewed token does not revoke the current one, which other hosts of the
+                // same user may still hold until it expires.
                 account = Account(S(session, "userId"));
             }
             else throw new Refusal(404, "Adresse inconnue du portail.");
@@ -591,7 +592,7 @@ namespace PortalStandIn
             var request = context.Request;
             var response = context.Response;
             response.Headers["Tus-Resumable"] = "1.0.0";
-            if (request.HttpMethod != "OPTIONS" && request.Headers["Tus-Resumable"] != "1.0.0") throw new Refusal(412, "Version TUS non prise en charge.");
+            if (request.Headers["Tus-Resumable"] != "1.0.0") throw new Refusal(412, "Version TUS non prise en charge.");
             var uploads = Obj(_state, "uploads");
             if (request.HttpMethod == "POST" && uploadId.Length == 0)
             {

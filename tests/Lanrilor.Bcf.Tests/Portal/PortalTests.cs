@@ -61,7 +61,7 @@ namespace Lanrilor.Bcf.Tests.Portal
         }
 
         [Fact]
-        public async Task SignInIsRestoredAfterRestartWithoutPasswordAndOldTokensAreNotRenewed()
+        public async Task SignInIsRestoredAfterRestartWithoutPasswordAndUnknownTokensAreNotRenewed()
         {
             var auth = new PortalAuthService(_server.BaseUrl);
             var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => auth.SignInAsync(Manager, "mauvais"));
@@ -76,9 +76,8 @@ namespace Lanrilor.Bcf.Tests.Portal
             var restored = await new PortalAuthService(_server.BaseUrl).RestoreAsync();
             Assert.Equal(identity.Email, restored.Email);
             Assert.Equal(identity.Projects.Count, restored.Projects.Count);
-            Assert.Null(await auth.RefreshAsync(identity));
-            var refreshed = await auth.RefreshAsync(restored);
-            Assert.True(refreshed.ExpiresAtUtc > DateTime.UtcNow);
+            Assert.NotEqual(identity.Token, restored.Token);
+            Assert.Null(await auth.RefreshAsync(new PortalIdentity { Token = restored.Token + "0" }));
 
             auth.SignOut();
             Assert.Null(await new PortalAuthService(_server.BaseUrl).RestoreAsync());
