@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using Lanrilor.Bcf.Core;
 using PortalStandIn;
@@ -223,6 +225,21 @@ namespace Lanrilor.Bcf.Tests.Portal
             var downloaded = await service.DownloadAsync(await service.CheckAsync("1.2.0"));
             Assert.Equal(altered, File.ReadAllBytes(downloaded));
             File.Delete(downloaded);
+        }
+
+        [Fact]
+        public async Task FloorPlansOfTheTopicsLevelAreListedWithTheirPreview()
+        {
+            var identity = await SignIn(Manager, ManagerPassword);
+            var client = Activator.CreateInstance(Type.GetType("Lanrilor.Bcf.Desktop.LanrilorReportPlanClient, Lanrilor.Bcf.Desktop", true), _server.BaseUrl, "prj-horizon");
+            var options = new LanrilorReportOptions();
+            var topics = new List<BcfTopic> { new BcfTopic { Zone = "Niveau R+1" }, new BcfTopic { Zone = "RDC" } };
+
+            await (Task)client.GetType().GetMethod("EnrichAsync").Invoke(client, new object[] { options, identity, topics, CancellationToken.None });
+
+            var plan = options.Plans.Single();
+            Assert.Equal("PLN-TH-R1", plan.Reference);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plan-preview.png")), plan.PreviewPng);
         }
     }
 }
