@@ -199,14 +199,14 @@ namespace Lanrilor.Bcf.Navisworks
                 if (_store == null) return;
                 // An empty search matches everything, because IndexOf of an empty string returns
                 // 0. So only a non-blank search can cause the refresh to be skipped.
-                bool visible = remote.Text.IndexOf(_search.Text ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0 || remote.Author.IndexOf(_search.Text ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
+                bool visible = remote.body.IndexOf(_search.Text ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0 || remote.author.IndexOf(_search.Text ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
                 if (!string.IsNullOrWhiteSpace(_search.Text) && !visible) return;
                 string selected = GetSelectedTopic()?.Guid;
                 RefreshList(selected);
                 // The published topic is reselected and reloaded only if it was already selected
                 // and the remote comment is not a deletion.
-                if (string.Equals(selected, topicId, StringComparison.OrdinalIgnoreCase) && remote.DeletedAt == null)
-                { SelectRows(new HashSet<string> { topicId }, topicId); LoadSelectedTopic(); }
+                if (string.Equals(selected, topicId, StringComparison.OrdinalIgnoreCase) && remote.deletedAt == null)
+                RefreshList(topicId, new[] { topicId });
             }));
         }
 

@@ -48,6 +48,8 @@ namespace Lanrilor.Bcf.Navisworks
             public int TopicNumber { get; set; }
             public string Author { get; set; }
             public string Body { get; set; }
+            public string TopicTitle { get; set; }
+            public DateTime CreatedAt { get; set; }
         }
 
         /// <summary>
@@ -142,6 +144,7 @@ namespace Lanrilor.Bcf.Navisworks
                     _syncTimeLabel.Text = "À jour · " + DateTime.Now.ToString("HH:mm");
                     break;
                 case SyncVisualState.Error:
+                case SyncVisualState.Reconnect:
                     _syncTimeLabel.IsLink = true;
                     _syncTimeLabel.ToolTipText = "Cliquez pour reconnecter votre compte NORVEL";
                     _syncRhythm.LineColor = Color.FromArgb(181, 64, 64);
@@ -331,36 +334,11 @@ namespace Lanrilor.Bcf.Navisworks
                     try
                     {
                         if (!ReferenceEquals(pane._store, capturedStore) || !ReferenceEquals(pane._navisworks.Document, document)) throw new InvalidOperationException("Session changée : calage annulé.");
-                        pane._planOverlay = new PlanOverlaySession(document, image, x, y, z, plan.level, plan, async anchors =>
+                        pane._planOverlay = new PlanOverlaySession(document, image, x, y, z, plan.level, plan, anchors =>
                         {
-                            // Checks the session again when anchors arrive, since the user may
-                            // have changed project or model while placing the overlay.
-                            if (pane.IsDisposed || pane._closingPlans || manager.IsDisposed || !ReferenceEquals(pane._store, capturedStore) || !ReferenceEquals(pane._navisworks.Document, document)) throw new InvalidOperationException("La session a été modifiée.");
-                            var items = document.Models.First().RootItem.Descendants.OfType<ModelItem>().ToArray();
-                            if (items.Length == 0) throw new InvalidOperationException("La maquette active ne contient aucun élément BIM.");
-                            // Prefers elements whose source file is IFC; if there are none, the
-                            // whole model is published and the label comes from the store's window
-                            // title or name.
-                            var ifcItems = items.Where(item => item.SourceFile != null && Path.GetExtension(item.SourceFile.FileName ?? string.Empty).Equals(".ifc", StringComparison.OrdinalIgnoreCase)).ToArray();
-                            var publicationItems = ifcItems.Length == 0 ? items : ifcItems;
-                            // Label example: items from "A.ifc", "a.IFC" and "B.ifc" give "A + B",
-                            // because duplicate names are dropped without regard to case.
-                            string sourceLabel = ifcItems.Length == 0 ? Path.GetFileNameWithoutExtension(pane._store.WindowTitle ?? pane._store.StoreName ?? "modèle Navisworks") : string.Join(" + ", ifcItems.Select(i => Path.GetFileNameWithoutExtension(i.SourceFile.FileName)).Distinct(StringComparer.OrdinalIgnoreCase));
-                            // Placement data is sent only when the overlay is model-oriented and
-                            // has an azimuth; otherwise it stays null.
-                            var planPlacement = pane._planOverlay?.IsModelOriented == true && pane._planOverlay.ModelAzimuthDegrees is double azimuth ? new PortalPlanPlacement { mode = "model_oriented", azimuth_degrees = azimuth } : null;
-                            // A failure to publish the page propagates, but a failed
-                            // drawing-definition upload is only logged and leaves drawing null.
-                            await manager.PublishEditedPageAsync(plan, image, new Rectangle(0, 0, image.Width, image.Height), planPlacement).ConfigureAwait(false); DrawingWorkbenchForm.UploadResult drawing = null; try { drawing = await manager.UploadEditedDrawingDefinitionAsync(plan, anchors, planPlacement).ConfigureAwait(false); } catch (Exception error) { PluginLog.Write("Publish generated drawing definition", error); }
-                            // Checked again after the uploads, because the awaits may resume after
-                            // the session has changed.
-                            if (pane.IsDisposed || pane._closingPlans || manager.IsDisposed || !ReferenceEquals(pane._store, capturedStore) || !ReferenceEquals(pane._navisworks.Document, document)) throw new InvalidOperationException("La session a été modifiée.");
-                            await manager.RegisterCalibrationProposalAsync(plan, anchors, sourceLabel).ConfigureAwait(false);
-                            manager.CompleteSelectedPlacement("Calibration validée et enregistrée");
-                            // The fidelity review runs only if the drawing upload succeeded, and
-                            // its failure is only logged because the calibration is already
-                            // registered.
-                            if (drawing != null) try { await manager.PublishFidelityReviewAsync(plan, drawing, anchors, planPlacement).ConfigureAwait(false); } catch (Exception error) { PluginLog.Write("Publish fidelity review", error); }
+                            // The picked point's height is the level elevation saved with the
+                            // anchors.
+                            pane.SaveCurrentPlanCalibrationAsync(capturedStore, document, access, accountEmail, client, plan, manager, anchors, z);
                         }, () => { pane._planOverlay = null; restore(); });
                         // The close callback passed above clears the overlay reference, which
                         // allows a new placement, and shows the windows again.

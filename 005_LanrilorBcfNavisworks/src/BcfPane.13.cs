@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Autodesk.Navisworks.Api;
+using Color = System.Drawing.Color;
 using Lanrilor.Bcf.Core;
 
 namespace Lanrilor.Bcf.Navisworks
@@ -26,7 +27,8 @@ namespace Lanrilor.Bcf.Navisworks
             Waiting,
             Working,
             Ready,
-            Error
+            Error,
+            Reconnect
         }
 
         /// <summary>
@@ -36,13 +38,13 @@ namespace Lanrilor.Bcf.Navisworks
         private async void SaveCurrentPlanCalibrationAsync(
             BcfProjectStore capturedStore,
             object document,
-            PortalAccess access,
+            PortalProjectAccess access,
             string accountEmail,
-            BcfPortalApiClient client,
+            PlanPortalClient client,
             PlanPortalRecord plan,
             PlanManagerForm manager,
             PlanVisualAnchor[] anchors,
-            PlanProjection projection)
+            double levelElevation)
         {
             // The overlay is read once up front so that the session disposed on success, or told
             // of a failure, is the one that was open when the save began, even if _planOverlay
@@ -70,7 +72,7 @@ namespace Lanrilor.Bcf.Navisworks
                 // which replaces the plan held by the manager.
                 PlanPortalRecord record =
                     await client.SaveCalibrationAsync(
-                        _portalIdentity, plan, anchors, projection);
+                        _portalIdentity, plan, anchors, levelElevation);
                 manager.AcceptPlan(record);
                 // The overlay session is closed only after the manager has accepted the saved
                 // record.

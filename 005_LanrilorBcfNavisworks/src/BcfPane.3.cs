@@ -69,7 +69,7 @@ internal sealed partial class BcfPane : UserControl
             // Local topics are saved and pending portal sync is flushed before the register is
             // read, so the topic count given to the dialog and the observations prepared below
             // include the latest local edits.
-            SaveCurrentTopic(saveProject: false);
+            SaveCurrentTopic(notify: false);
             SaveProject(false);
             SetSyncState(SyncVisualState.Working);
             BeginBusy("Préparation de l’indice", "Synchronisation des sujets et lecture du registre des versions…");
@@ -381,7 +381,7 @@ internal sealed partial class BcfPane : UserControl
                 || !string.Equals(Path.GetExtension(nwdPath), ".nwd", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Ouvrez la maquette NWD correspondant à l’indice déjà publié.");
 
-            SaveCurrentTopic(saveProject: false);
+            SaveCurrentTopic(notify: false);
             SaveProject(false);
             SetSyncState(SyncVisualState.Working);
             BeginBusy("Capsules 3D BCF", "Vérification de la maquette ouverte et de l’indice publié…");

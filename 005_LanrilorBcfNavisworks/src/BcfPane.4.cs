@@ -112,10 +112,10 @@ namespace Lanrilor.Bcf.Navisworks
                 PlanLocationStatus location = _planLocationCatalog.Evaluate(topic);
                 e.Value = location.Label;
                 e.FormattingApplied = true;
-                // Resolved locations get one colour, Review and ToFinalize share a second, and
+                // Located topics get one colour, Review and ToFinalize share a second, and
                 // every other state falls back to the muted colour. SelectionForeColor is set to
                 // match so the colour survives row selection.
-                e.CellStyle.ForeColor = location.State == PlanLocationState.Resolved
+                e.CellStyle.ForeColor = location.State == PlanLocationState.Located
                     ? Color.FromArgb(33, 111, 72)
                     : location.State == PlanLocationState.Review || location.State == PlanLocationState.ToFinalize
                         ? Color.FromArgb(159, 91, 0) : LanrilorMuted;
@@ -314,7 +314,8 @@ namespace Lanrilor.Bcf.Navisworks
 
             SplitContainer editorSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, SplitterWidth = 1, BackColor = LanrilorLine };
             // The ratio between the two halves is reapplied every time the split area is resized.
-            editorSplit.SizeChanged += (sender, args) => ApplyWorkspaceRatios();
+            EditorBindings bindings = new EditorBindings { editorSplit = editorSplit, pane = this };
+            editorSplit.SizeChanged += bindings.OnEditorSplitResize;
             editorSplit.Panel1.BackColor = Color.White;
             editorSplit.Panel2.BackColor = Color.White;
             Panel form = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White };
@@ -418,16 +419,12 @@ namespace Lanrilor.Bcf.Navisworks
             ToolStripItem editComment = commentMenu.Items.Add("Modifier mon commentaire", null, EditOwnComment);
             ToolStripItem deleteComment = commentMenu.Items.Add("Supprimer mon commentaire", null, DeleteOwnComment);
             commentMenu.Items.Add("Ouvrir les pièces jointes", null, OpenCommentFiles);
-            // Recomputed each time the menu opens. Edit and delete are enabled only when the
-            // selected comment's author matches the current author, ignoring case; opening
-            // attachments stays available for any comment.
-            commentMenu.Opening += (sender, args) =>
-            {
-                BcfComment comment = SelectedComment();
-                bool mine = comment != null && string.Equals(comment.Author, CurrentAuthor, StringComparison.OrdinalIgnoreCase);
-                editComment.Enabled = mine;
-                deleteComment.Enabled = mine;
-            };
+            // Recomputed each time the menu opens. Edit and delete are enabled only for the
+            // signed-in user's own comment with comment rights; opening attachments stays
+            // available for any comment.
+            bindings.editComment = editComment;
+            bindings.deleteComment = deleteComment;
+            commentMenu.Opening += bindings.OnCommentMenuOpening;
             _comments.ContextMenuStrip = commentMenu;
             // A ListBox does not select an item on right-click, so any mouse press first selects
             // the item under the pointer, and the menu then acts on that comment. Over empty space
@@ -455,16 +452,16 @@ namespace Lanrilor.Bcf.Navisworks
             _locateTopicButton = ActionButton("Voir dans la maquette", GoToView, true, false);
             _tooltips.SetToolTip(_locateTopicButton, "Restaurer la caméra et sélectionner les objets du sujet dans Navisworks (Ctrl+Entrée)");
             rightActions.Controls.Add(_locateTopicButton);
-            // Next and previous move through the grid by +1 and -1 with SelectAdjacentTopic.
-            _nextTopicButton = ActionButton("Suivant →", delegate { SelectAdjacentTopic(1); }, false, false);
+            // Next and previous move through the open topics by +1 and -1 with MoveReview.
+            _nextTopicButton = ActionButton("Suivant →", bindings.OnNextReview, false, false);
             _tooltips.SetToolTip(_nextTopicButton, "Passer au prochain sujet ouvert de la liste (Ctrl+→)");
             rightActions.Controls.Add(_nextTopicButton);
-            _previousTopicButton = ActionButton("← Précédent", delegate { SelectAdjacentTopic(-1); }, false, false);
+            _previousTopicButton = ActionButton("← Précédent", bindings.OnPreviousReview, false, false);
             _tooltips.SetToolTip(_previousTopicButton, "Revenir au sujet ouvert précédent de la liste (Ctrl+←)");
             rightActions.Controls.Add(_previousTopicButton);
             _decisionButton = ActionButton("Consigner une décision", EditDecision, false, false);
             rightActions.Controls.Add(_decisionButton);
-            _saveTopicButton = ActionButton("Enregistrer", SaveTopic, false, false);
+            _saveTopicButton = ActionButton("Enregistrer", bindings.OnSaveTopic, false, false);
             _replaceCaptureButton = ActionButton("Actualiser capture/vue", ReplaceCapture, false, false);
             rightActions.Controls.Add(_saveTopicButton);
             rightActions.Controls.Add(_replaceCaptureButton);

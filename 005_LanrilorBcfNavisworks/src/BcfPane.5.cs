@@ -153,7 +153,7 @@ namespace Lanrilor.Bcf.Navisworks
                 // The phase loader looks up the portal access entry whose id matches the chosen
                 // project. The catalogue only contains projects with such an entry, because
                 // LoadMetronomeCatalog filters it that way.
-                using (var dialog = new BcfSessionDialog(_glideProjects, preferredProjectId ?? _store?.GlideProjectId, IsBroadDocumentZone, project => _portalSync.GetPhasesAsync(_portalIdentity, _portalIdentity.Projects.First(access => access.MetronomeId == project.Id)), _store?.Phase))
+                using (var dialog = new BcfSessionDialog(_glideProjects, preferredProjectId ?? _store?.GlideProjectId, CanCurrentUserManageProject, project => _portalSync.GetPhasesAsync(_portalIdentity, _portalIdentity.Projects.First(access => access.MetronomeId == project.Id)), _store?.Phase))
                 {
                     // Cancelling keeps whatever session was already open.
                     if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return _workspace != null;

@@ -15,7 +15,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
-using Autodesk.Navisworks.Api.Controls;
 using Autodesk.Navisworks.Api.Plugins;
 using Lanrilor.Bcf.Core;
 
@@ -177,7 +176,7 @@ namespace Lanrilor.Bcf.Navisworks
                 .Where(topic => topic != null && !string.IsNullOrWhiteSpace(topic.id))
                 .SelectMany(topic => (topic.comments ?? new PortalBcfRemoteComment[0])
                     .Where(comment => comment != null && !string.IsNullOrWhiteSpace(comment.id))
-                    .Where(comment => !NameEquals(comment.createdBy, currentAuthor)
+                    .Where(comment => !string.Equals(comment.author, currentAuthor, StringComparison.CurrentCultureIgnoreCase)
                         && ParsePortalDate(comment.createdAt, DateTime.MinValue) > _portalIdentity.CreatedAt.ToUniversalTime())
                     .Select(comment => new PortalCommentAlert
                     {
@@ -185,7 +184,7 @@ namespace Lanrilor.Bcf.Navisworks
                         TopicId = topic.id,
                         TopicNumber = topic.number,
                         TopicTitle = topic.title ?? string.Empty,
-                        Author = FirstNonEmpty(comment.createdByName, comment.createdBy, "Un participant"),
+                        Author = FirstNonEmpty(comment.author, "Un participant"),
                         CreatedAt = ParsePortalDate(comment.createdAt, DateTime.UtcNow),
                         Body = comment.body ?? string.Empty
                     }))

@@ -13,6 +13,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
+using Color = System.Drawing.Color;
 using Lanrilor.Bcf.Core;
 
 namespace Lanrilor.Bcf.Navisworks
@@ -160,7 +161,7 @@ namespace Lanrilor.Bcf.Navisworks
                                 this.SetStatus("Capture de la vue — " + savedViewpoint.Path);
                                 // DoEvents lets the status text repaint between captures, which
                                 // can take a while for each view.
-                                Application.DoEvents();
+                                System.Windows.Forms.Application.DoEvents();
 
                                 // Each saved view is captured once, and that one result is shared
                                 // by all its assignments.
@@ -287,9 +288,9 @@ namespace Lanrilor.Bcf.Navisworks
                 var hint = new Label { Dock = DockStyle.Fill, ForeColor = LanrilorMuted, Text = "Une seule valeur sera appliquée aux sujets sélectionnés.", TextAlign = ContentAlignment.MiddleLeft };
 
                 var buttonRow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
-                Button ok = ActionButton("Appliquer", null);
+                Button ok = ActionButton("Appliquer", null, true, false);
                 ok.DialogResult = DialogResult.OK;
-                Button cancel = ActionButton("Annuler", null, false);
+                Button cancel = ActionButton("Annuler", null, false, false);
                 cancel.DialogResult = DialogResult.Cancel;
                 buttonRow.Controls.Add(ok);
                 buttonRow.Controls.Add(cancel);
@@ -316,7 +317,7 @@ namespace Lanrilor.Bcf.Navisworks
                 // type a value that is not in the store.
                 Action refreshValues = () =>
                 {
-                    string currentField = this.SelectedValue(field, "Zone");
+                    string currentField = SelectedValue(field, "Zone");
                     value.Items.Clear();
                     value.Text = string.Empty;
                     dueDate.Visible = currentField == "DueDate";
@@ -395,11 +396,11 @@ namespace Lanrilor.Bcf.Navisworks
                 if (dialog.ShowDialog(this.FindForm()) != DialogResult.OK)
                     return;
 
-                string selectedField = this.SelectedValue(field, "Zone");
+                string selectedField = SelectedValue(field, "Zone");
                 // Enumerated fields hold OptionItem entries, which are read through SelectedValue;
                 // typed or string entries use the trimmed text. Example: picking "Résolu" stores
                 // "Resolved".
-                string selectedValue = value.SelectedItem is OptionItem ? this.SelectedValue(value, string.Empty) : value.Text.Trim();
+                string selectedValue = value.SelectedItem is OptionItem ? SelectedValue(value, string.Empty) : value.Text.Trim();
                 // Only the due date may be empty, since an unchecked date is how it is cleared;
                 // any other blank value stops the edit before any topic is changed.
                 if (selectedField != "DueDate" && string.IsNullOrWhiteSpace(selectedValue))
@@ -475,9 +476,9 @@ namespace Lanrilor.Bcf.Navisworks
                 var text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, Text = topic.Decision ?? string.Empty };
                 layout.Controls.Add(text, 0, 1);
                 var buttonRow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-                Button ok = ActionButton("Enregistrer la décision", null);
+                Button ok = ActionButton("Enregistrer la décision", null, true, false);
                 ok.DialogResult = DialogResult.OK;
-                Button cancel = ActionButton("Annuler", null, false);
+                Button cancel = ActionButton("Annuler", null, false, false);
                 cancel.DialogResult = DialogResult.Cancel;
                 buttonRow.Controls.Add(ok);
                 buttonRow.Controls.Add(cancel);

@@ -22,11 +22,6 @@ namespace Lanrilor.Bcf.Navisworks
 {
     internal sealed partial class BcfPane : UserControl
     {
-        /// <summary>
-        /// Portal service that downloads comment attachments into the local assets folder before a
-        /// BCFZIP export or a report is built.
-        /// </summary>
-        private PortalBcfSyncService _portalSync;
         private void OpenThirdPartyBcf(object sender, EventArgs e)
         {
             try
@@ -142,7 +137,7 @@ namespace Lanrilor.Bcf.Navisworks
             // The throw expression checks sourceTopic before its SourceReference is read, because
             // arguments are evaluated left to right.
             BcfTopic integrated = ThirdPartyBcfIntegration.CreateTopic(sourceTopic ?? throw new ArgumentNullException("sourceTopic"), captured.Viewpoint, NextIndex(), CurrentAuthor,
-                _store.Phase, sourceTopic.SourceReference, LanrilorHostKind.Navisworks);
+                _store.Phase, sourceTopic.SourceReference, LanrilorHostKind.Navisworks3D);
             _store.Topics.Add(integrated);
             SaveProject(false);
             // The list is reloaded with the new topic's Guid so that the new row becomes the
@@ -157,7 +152,7 @@ namespace Lanrilor.Bcf.Navisworks
         {
             // The fields are copied and cleared before Close runs, so the window's Closed handler
             // sees that it is no longer current and leaves the pane's state alone.
-            LanrilorThirdPartyBcfWindow viewer = _thirdPartyBcfWindow;
+            LanrilorThirdPartyBcfWindow viewer = (LanrilorThirdPartyBcfWindow)_thirdPartyBcfWindow;
             string temp = _thirdPartyTempRoot;
             _thirdPartyBcfWindow = null;
             _thirdPartyTempRoot = String.Empty;

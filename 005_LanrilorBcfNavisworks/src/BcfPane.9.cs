@@ -115,86 +115,19 @@ namespace Lanrilor.Bcf.Navisworks
                     return;
                 }
                 // Captures the store, the model document and the account email now, so that the
-                // capture callback can tell whether the project, the model or the user changed
+                // placement context can tell whether the project, the model or the user changed
                 // while the window stayed open.
                 PortalProjectAccess access = CurrentPortalAccess ?? throw new InvalidOperationException("Affaire non autorisée.");
-                var capturedStore = _store;
-                var document = _navisworks.Document;
-                var accountEmail = _portalIdentity?.Email;
                 var client = new PlanPortalClient(_portalAuth.PortalUrl, access.Id, _store.Phase);
-                // Topic editing in the plan window requires edit rights and a role other than
-                // company_contributor; the role is compared without regard to letter case.
+                var context = new PlanPlacementContext { pane = this, capturedStore = _store, document = _navisworks.Document, access = access, accountEmail = _portalIdentity?.Email, client = client };
+                // Plan management requires edit rights and a role other than company_contributor;
+                // the role is compared without regard to letter case.
                 _planManager = new PlanManagerForm(access.DisplayName, _store.Areas ?? new List<string>(), client,
-                    async () => _portalIdentity ?? throw new InvalidOperationException("Invitation non acceptée."),
+                    context.RefreshIdentityAsync,
                     access.CanEditTopics && !string.Equals(access.Role, "company_contributor", StringComparison.OrdinalIgnoreCase),
-                    (topic, bitmap) =>
-                    {
-                        // The callback owns the bitmap and disposes it on every path, including
-                        // when one of the checks below throws.
-                        using (bitmap)
-                        {
-                            // Refuses the capture if the store, the model document or the
-                            // signed-in account differs from when the window opened, or if the
-                            // plan topic belongs to a project other than the client's.
-                            if (capturedStore != _store || document != _navisworks.Document || accountEmail != _portalIdentity?.Email || topic.ParentProjectId != client.ProjectId)
-                                throw new InvalidOperationException("LANRILOR a changé d'affaire ou de maquette. Rechargez les plans avant de capturer une nouvelle vue.");
-                            BcfTopic acquired = _navisworks.SaveAsExternalReferenceWithSnapshot(new ProjectRepository(WorkspaceLayout.AssetsDirectory(capturedStore.SourcePath)), bitmap,
-                                "Vue " + topic.Number + " — " + topic.Title)
-                                ?? throw new InvalidOperationException("Aucun point de vue BCF n'a pu être capturé.");
-                            // Repeats the same check after the capture, so a change that happened
-                            // while saving stops the contribution from being queued against the
-                            // wrong project.
-                            if (capturedStore != _store || document != _navisworks.Document || accountEmail != _portalIdentity?.Email || topic.ParentProjectId != client.ProjectId)
-                                throw new InvalidOperationException("LANRILOR a changé d'affaire ou de maquette. Rechargez les plans avant de capturer une nouvelle vue.");
-                            if (_portalIdentity == null) throw new InvalidOperationException("Reconnectez-vous avant de capturer une vue.");
-                            // Looks up access again from the current identity, using the client's
-                            // project id instead of the access captured at opening, so a project
-                            // that is no longer listed is refused.
-                            PortalProjectAccess captureAccess = _portalIdentity.Projects.FirstOrDefault(p => string.Equals(p.Id, client.ProjectId, StringComparison.OrdinalIgnoreCase))
-                                ?? throw new InvalidOperationException("Affaire non autorisée.");
-                            var snapshotPath = acquired.Viewpoint.SnapshotFile;
-                            // Queues the captured view as a portal contribution. Its comment text
-                            // names the plan number and the topic title.
-                            _portalSync.EnqueueViewContribution(
-                                _portalIdentity, captureAccess, topic.Guid, acquired.Viewpoint, snapshotPath,
-                                "Vue ajoutée depuis le plan " + topic.Number + IfSome(topic.Revision) + " — " + topic.Title, capturedStore.AssetsPath);
-                        }
-                        return;
-                    });
-                // On each plan load, links every topic that exactly one plan points to, then
-                // hydrates the plan points and refreshes the indicators.
-                _planManager.PlansLoaded += plans =>
-                {
-                    // Topics referenced by several plans are left alone, and plans with a blank
-                    // parent id are ignored.
-                    foreach (var pair in plans.GroupBy(plan => plan.ParentTopicId).Where(g => !string.IsNullOrWhiteSpace(g.Key) && g.Count() == 1))
-                    {
-                        BcfTopic topic = _store.Topics.FirstOrDefault(t => string.Equals(t.Guid, pair.Key, StringComparison.OrdinalIgnoreCase));
-                        PlanPortalRecord plan = pair.Single();
-                        // Skips a topic that is not in the store, is already linked to this plan,
-                        // or has an image checksum that differs from the plan's. A topic with no
-                        // checksum yet is accepted.
-                        if (topic == null || string.Equals(topic.LocationMissionId, plan.Id, StringComparison.OrdinalIgnoreCase) ||
-                            (!string.IsNullOrWhiteSpace(topic.LocationImage.Checksum) &&
-                             !string.Equals(topic.LocationImage.Checksum, plan.ImageChecksum, StringComparison.OrdinalIgnoreCase))) continue;
-                        if (!string.Equals(topic.LocationMissionId, plan.Id, StringComparison.OrdinalIgnoreCase))
-                        {
-                            // Linking copies the plan's id, revision, current image and camera,
-                            // and clears PlanX and PlanY so that earlier coordinates are not
-                            // carried over to the new plan.
-                            topic.LocationMissionId = plan.Id;
-                            topic.LocationMissionRevision = plan.Revision;
-                            topic.LocationImage = plan.CurrentImage;
-                            topic.LocationCamera = plan.CurrentCamera;
-                            topic.PlanX = topic.PlanY = null;
-                        }
-                    }
-                    // The link updates above still run even if the window has closed; only the
-                    // hydration and the indicator refresh are skipped then.
-                    if (_planManager.IsDisposed || _closingPlans) return;
-                    HydratePlanPoints(plans);
-                    RefreshPlanIndicators();
-                };
+                    context.PlacePlan);
+                // Each plan load rebuilds the plan location catalog and refreshes the indicators.
+                _planManager.PlansLoaded += context.ApplyPlans;
                 // Showing the window with the host form as owner keeps the plan window attached to
                 // that form.
                 _planManager.Show(FindForm());
@@ -354,7 +287,7 @@ namespace Lanrilor.Bcf.Navisworks
                 // Numbers the view from the current count, so a topic with two secondary views
                 // gets "Vue secondaire 3".
                 result.Viewpoint.DisplayName = "Vue secondaire " + (topic.AdditionalViewpoints.Count + 1);
-                LanrilorTopicContext.Mark(topic, LanrilorTopicContextKind.Camera, LanrilorHostKind.Unknown);
+                LanrilorTopicContext.Mark(topic, LanrilorTopicContextKind.ThreeDimensional, LanrilorHostKind.Navisworks3D);
                 if (!capabilities.CanEditTopic)
                 {
                     // The text entered here becomes the contribution's comment; a default sentence

@@ -617,7 +617,7 @@ namespace Lanrilor.Bcf.Navisworks
                                 RefreshPlanIndicators();
                                 var status = _planLocationCatalog.Evaluate(topic);
                                 SetStatus("Point du sujet #" + topic.Index.ToString("000") + " enregistré sur « "
-                                    + elementName + " » - " + level + ". " + (status.State == PlanLocationState.Current
+                                    + elementName + " » - " + level + ". " + (status.State == PlanLocationState.Located
                                         ? "Repérage finalisé." : status.Label + " — " + status.Detail));
                                 RefreshPlanCatalogAsync(true);
                             }

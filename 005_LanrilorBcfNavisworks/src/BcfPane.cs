@@ -93,7 +93,9 @@ namespace Lanrilor.Bcf.Navisworks
         private bool _updateCheckRunning;
         private bool _updateInstalling;
         private PortalUpdateInfo _availableUpdate;
-        private LanrilorThirdPartyBcfWindow _thirdPartyBcfWindow;
+        // Typed object so that the pane loads where WPF is absent (Mono); it holds a
+        // LanrilorThirdPartyBcfWindow.
+        private object _thirdPartyBcfWindow;
 
         /// <summary>
         /// SetLastError lets Marshal.GetLastWin32Error read the Win32 error code after a failed
@@ -421,17 +423,17 @@ namespace Lanrilor.Bcf.Navisworks
             // shown with its own label and unchecked by default. The tooltip says "remaining"
             // covers both unlocated topics and points to check, and that this filter combines with
             // the others.
-            _filterPlan.SetItems("Tous les repérages", new LanrilorFilterOption("remaining", "Reste à repérer", false),
+            _filterPlan.SetItems("Tous les repérages", new[] { new LanrilorFilterOption("remaining", "Reste à repérer", false),
                 new LanrilorFilterOption("located", "Finalisés", false),
                 new LanrilorFilterOption("finalize", "À finaliser — sans objet", false),
                 new LanrilorFilterOption("missing", "Non repérés — sans point", false),
-                new LanrilorFilterOption("review", "À vérifier", false));
+                new LanrilorFilterOption("review", "À vérifier", false) });
             _filterPlan.AccessibleName = "Filtrer le repérage sur plan";
             _tooltips.SetToolTip(_filterPlan, "Reste à repérer inclut les sujets sans point et les points à vérifier. Se combine avec les autres filtres.");
             _filterComments.SetItems("Tous les sujets",
-                new LanrilorFilterOption("with", "Avec commentaires", false), new LanrilorFilterOption("without", "Sans commentaire", false));
+                new[] { new LanrilorFilterOption("with", "Avec commentaires", false), new LanrilorFilterOption("without", "Sans commentaire", false) });
             _filterUpdated.SetItems("Toutes les mises à jour",
-                new LanrilorFilterOption("unread", "Nouveautés non lues", false), new LanrilorFilterOption("updated", "Sujets modifiés", false), new LanrilorFilterOption("original", "Jamais modifiés", false));
+                new[] { new LanrilorFilterOption("unread", "Nouveautés non lues", false), new LanrilorFilterOption("updated", "Sujets modifiés", false), new LanrilorFilterOption("original", "Jamais modifiés", false) });
             // A one-pixel splitter whose back colour is LanrilorLine, so the split shows as a thin
             // rule between the list and the editor.
             var split = new SplitContainer

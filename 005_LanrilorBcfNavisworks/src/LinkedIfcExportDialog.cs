@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
+using Color = System.Drawing.Color;
 
 namespace Lanrilor.Bcf.Navisworks
 {
@@ -163,7 +164,7 @@ namespace Lanrilor.Bcf.Navisworks
         /// </summary>
         private void EnsureNotCancelled()
         {
-            Application.DoEvents();
+            System.Windows.Forms.Application.DoEvents();
             if (_cancelRequested) throw new OperationCanceledException();
         }
 
@@ -238,7 +239,7 @@ namespace Lanrilor.Bcf.Navisworks
                     message =>
                     {
                         UpdateStatus(message);
-                        Application.DoEvents();
+                        System.Windows.Forms.Application.DoEvents();
                     });
                 var webFiles = new List<string>();
                 // `labels[index]` assumes the exporter returns no more FBX files than there are

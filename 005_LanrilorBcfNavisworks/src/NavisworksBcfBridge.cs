@@ -58,7 +58,7 @@ namespace Lanrilor.Bcf.Navisworks
             _modelSourceUpload = new PortalModelSourceUploadService(authService.PortalUrl);
         }
 
-        public override LanrilorHostKind HostKind { get { return LanrilorHostKind.Navisworks; } }
+        public override LanrilorHostKind HostKind { get { return LanrilorHostKind.Navisworks3D; } }
 
         public override string HostDisplayName { get { return "Navisworks"; } }
 

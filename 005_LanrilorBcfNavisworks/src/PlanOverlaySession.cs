@@ -136,7 +136,7 @@ namespace Lanrilor.Bcf.Navisworks {
   /// client size equals the view's size. It returns zero if the chain leaves this process or no
   /// window matches.
   /// </summary>
-  static IntPtr FindViewport(int width,int height){var mouse=Cursor.Position;var point=new NativePoint{X=mouse.X,Y=mouse.Y};IntPtr h=WindowFromPoint(point);
+  static IntPtr FindViewport(int width,int height){var mouse=System.Windows.Forms.Cursor.Position;var point=new NativePoint{X=mouse.X,Y=mouse.Y};IntPtr h=WindowFromPoint(point);
    while(h!=IntPtr.Zero){uint process;GetWindowThreadProcessId(h,out process);if((int)process!=Process.GetCurrentProcess().Id)return IntPtr.Zero;
     NativeRect r;if(GetClientRect(h,out r)&&r.Right-r.Left==width&&r.Bottom-r.Top==height)return h;h=GetParent(h);}
    return IntPtr.Zero;

@@ -23,6 +23,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Plugins;
+using Application = Autodesk.Navisworks.Api.Application;
+using View = Autodesk.Navisworks.Api.View;
 using Lanrilor.Bcf.Core;
 
 namespace Lanrilor.Bcf.Navisworks

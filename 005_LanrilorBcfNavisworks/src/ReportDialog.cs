@@ -360,7 +360,7 @@ namespace Lanrilor.Bcf.Navisworks
             // SelectedIndex is -1 when nothing is selected, which falls back to grouping by zone.
             settings.GroupingMode = _grouping.SelectedIndex >= 0
                 ? (LanrilorReportGrouping)_grouping.SelectedIndex
-                : LanrilorReportGrouping.Zone;
+                : LanrilorReportGrouping.Level;
         }
         /// <summary>
         /// The child dialog receives the working list but clones it, so Cancel or closing leaves

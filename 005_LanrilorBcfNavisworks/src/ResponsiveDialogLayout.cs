@@ -15,13 +15,28 @@ namespace Lanrilor.Bcf.Navisworks
         {
             // Before a handle exists, 96 DPI (100% scaling) is assumed, so a call made before the
             // form is shown returns the logical value unchanged.
-            var dpi = control != null && control.IsHandleCreated ? control.DeviceDpi : 96;
+            var dpi = control != null && control.IsHandleCreated ? DeviceDpi(control) : 96;
             if (dpi <= 0)
                 dpi = 96;
 
             // Rounds up and never returns less than 1. At 144 DPI, 10 logical pixels become
             // ceil(15.0) = 15, and zero or negative input becomes 1.
             return Math.Max(1, (int)Math.Ceiling(logicalPixels * dpi / 96f));
+        }
+
+        /// <summary>
+        /// Mono's Windows Forms has no DeviceDpi; 96 DPI is assumed there.
+        /// </summary>
+        private static int DeviceDpi(Control control)
+        {
+            try { return ReadDeviceDpi(control); }
+            catch (MissingMethodException) { return 96; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control)
+        {
+            return control.DeviceDpi;
         }
 
         public static void FitToWorkingArea(
