@@ -129,7 +129,7 @@ namespace Lanrilor.Bcf.Navisworks
                     _auditTrail.Text = "—";
                     _viewSelector.Items.Clear();
                     UpdateIdentityLabels();
-                    _comments.DataSource = null;
+                    _comments.Items.Clear();
                     DisposeSnapshot();
                     return;
                 }
@@ -400,13 +400,14 @@ namespace Lanrilor.Bcf.Navisworks
         }
 
         /// <summary>
-        /// Binds a new list of comments not marked deleted, newest first; the binding is cleared
-        /// before the new list is assigned.
+        /// Lists the comments not marked deleted, newest first; the list is cleared before the new
+        /// comments are added.
         /// </summary>
         private void LoadComments(BcfTopic topic)
         {
-            _comments.DataSource = null;
-            _comments.DataSource = topic.Comments.Where(c => !c.IsDeleted).OrderByDescending(c => c.Date).ToList();
+            // Filled through Items: Mono's ListBox throws when a non-empty data source is set.
+            _comments.Items.Clear();
+            _comments.Items.AddRange(topic.Comments.Where(c => !c.IsDeleted).OrderByDescending(c => c.Date).Cast<object>().ToArray());
             UpdateIdentityLabels();
         }
 
