@@ -152,16 +152,22 @@ namespace Lanrilor.Bcf.Navisworks
         {
             // The fields are copied and cleared before Close runs, so the window's Closed handler
             // sees that it is no longer current and leaves the pane's state alone.
-            LanrilorThirdPartyBcfWindow viewer = (LanrilorThirdPartyBcfWindow)_thirdPartyBcfWindow;
+            object viewer = _thirdPartyBcfWindow;
             string temp = _thirdPartyTempRoot;
             _thirdPartyBcfWindow = null;
             _thirdPartyTempRoot = String.Empty;
             // Errors from closing an already closed or broken window are ignored, so the temp
             // folder is still deleted.
-            try { if (viewer != null) viewer.Close(); }
+            try { if (viewer != null) CloseWindow(viewer); }
             catch { }
             CleanupThirdPartyTemp(temp);
         }
+        /// <summary>
+        /// Kept apart so that the pane still closes where WPF is absent (Mono) and no window is
+        /// open.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void CloseWindow(object viewer) { ((LanrilorThirdPartyBcfWindow)viewer).Close(); }
         private static void CleanupThirdPartyTemp(string path)
         {
             // Returns without action for a blank path or a folder that is already gone. A failed
