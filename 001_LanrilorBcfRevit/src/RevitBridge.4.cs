@@ -695,6 +695,7 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
         return Json.Serialize(new
         {
             schema = "lanrilor-section-box/2",
+            enabled = true,
             documentKey = DocumentIdentity(Document),
             editFrame = "revit-internal-metres", isMetric = true, displayUnit = "m",
             min = VectorMetres(box.Min), max = VectorMetres(box.Max), origin = VectorMetres(box.Transform.Origin),

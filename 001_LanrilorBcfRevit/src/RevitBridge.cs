@@ -251,7 +251,7 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
         SetNamedParameter(marker, "LANRILOR_BCF_ECHEANCE", topic.DueDate?.ToLocalTime().ToString("dd/MM/yyyy"));
         SetNamedParameter(marker, "LANRILOR_BCF_MISE_A_JOUR", topic.ModifiedDate.ToLocalTime().ToString("dd/MM/yyyy HH:mm"));
         SetNamedParameter(marker, "LANRILOR_BCF_COMMENTAIRES", (topic.Comments?.Count(comment => comment?.IsDeleted == false) ?? 0).ToString());
-        SetNamedParameter(marker, "LANRILOR_BCF_REPERAGE", BcfTopicFacts.PlanProgress(topic) == BcfPlanProgress.Finalise ? "Finalisé" : "À finaliser");
+        SetNamedParameter(marker, "LANRILOR_BCF_REPERAGE", BcfTopicFacts.PlanProgress(topic) == BcfPlanProgress.Finalized ? "Finalisé" : "À finaliser");
     }
 
     private static void SetNamedParameter(Autodesk.Revit.DB.Element element, string name, string value)

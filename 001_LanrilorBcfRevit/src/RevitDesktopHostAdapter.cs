@@ -48,7 +48,7 @@ internal sealed class RevitDesktopHostAdapter : LanrilorDesktopHostAdapterBase,
         _externalEvent = ExternalEvent.Create(this);
     }
 
-    public override LanrilorHostKind HostKind => LanrilorHostKind.Revit;
+    public override LanrilorHostKind HostKind => LanrilorHostKind.Revit3D;
 
     public override string HostDisplayName => "Revit";
 
@@ -243,7 +243,7 @@ internal sealed class RevitDesktopHostAdapter : LanrilorDesktopHostAdapterBase,
             handle = _mainWindowHandle;
         }
 
-        if (handle != nint.Zero)
+        if (handle != IntPtr.Zero)
         {
             SetForegroundWindow(handle);
         }
@@ -440,7 +440,7 @@ internal sealed class RevitDesktopHostAdapter : LanrilorDesktopHostAdapterBase,
         {
             Document? active = application?.ActiveUIDocument?.Document;
             _document = active;
-            _mainWindowHandle = application?.MainWindowHandle ?? nint.Zero;
+            _mainWindowHandle = application?.MainWindowHandle ?? IntPtr.Zero;
             _hasDocument = active is not null;
             _documentPath = active?.PathName ?? string.Empty;
             _documentTitle = active?.Title ?? "Projet Revit";
