@@ -6,6 +6,8 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Lanrilor.Bcf.Core;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Lanrilor.Bcf.Tests")]
+
 namespace Lanrilor.Bcf.Revit;
 
 internal sealed partial class RevitBridge : ILanrilorViewHost
@@ -63,23 +65,14 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
             viewType = view.ViewType.ToString()
         };
         BcfPlanLocation anchor = null;
-        if (view is View3D view3D || IsSupportedModelTwoDimensionalView(view))
+        if (view is View3D threeDimensional) CaptureThreeDimensionalView(threeDimensional, viewpoint, payload);
+        else CaptureTwoDimensionalView(view, viewpoint, payload);
+        if (!viewpoint.SnapshotOnly)
         {
-            if (view is View3D threeDimensional) CaptureThreeDimensionalView(threeDimensional, viewpoint, payload);
-            else CaptureModelTwoDimensionalView(view, viewpoint, payload);
             viewpoint.ComponentReferences = CaptureSelectedComponentReferences();
             viewpoint.ComponentGuids = viewpoint.ComponentReferences.Select(item => item.IfcGuid)
                 .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             anchor = CapturePhysicalAnchor();
-        }
-        else
-        {
-            payload.isNative2D = true;
-            payload.snapshotOnly = true;
-            payload.coordinateFrame = DocumentViewFrame;
-            viewpoint.SnapshotOnly = true;
-            viewpoint.ContextKind = "document2d";
-            viewpoint.DisplayName = TwoDimensionalViewLabel(view) + " « " + view.Name + " »";
         }
         viewpoint.CameraJson = Json.Serialize(payload);
         // The file is named after the viewpoint and only recorded once the export succeeded.
@@ -113,26 +106,38 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
         viewpoint.DisplayName = "Vue 3D Revit « " + view.Name + " »";
     }
 
-    private void CaptureModelTwoDimensionalView(View view, BcfViewpoint viewpoint, RevitViewPayload payload)
+    private void CaptureTwoDimensionalView(View view, BcfViewpoint viewpoint, RevitViewPayload payload)
     {
         // Revit's view direction points to the viewer; the BCF direction looks into the model.
         var forward = SafeViewDirection(() => view.ViewDirection, XYZ.BasisZ).Negate();
         var up = SafeViewDirection(() => view.UpDirection, XYZ.BasisY);
         var right = SafeViewDirection(() => view.RightDirection, XYZ.BasisX);
         var frame = CurrentViewFrame(view, right, up, forward);
-        var box = CaptureTwoDimensionalClippingBox(view, frame, right, up, forward);
         // The eye stands back from the frame centre by the distance FrameTwoDimensionalView uses.
         var distance = Math.Max(10.0 / FeetToMeters, frame.VisibleHeightFeet);
         var camera = Camera(frame.Center - forward.Multiply(distance), forward, up, true);
         camera.ViewToWorldScale = frame.VisibleHeightFeet * FeetToMeters;
+        payload.targetDistanceMetres = distance * FeetToMeters;
+        viewpoint.DisplayName = TwoDimensionalViewLabel(view) + " « " + view.Name + " »";
+        if (!IsSupportedModelTwoDimensionalView(view))
+        {
+            // A sheet, drafting view or legend is not in model space: its camera stays in the
+            // view's own coordinates and only its document can reopen it.
+            payload.isNative2D = true;
+            payload.snapshotOnly = true;
+            payload.coordinateFrame = DocumentViewFrame;
+            viewpoint.Camera = camera;
+            viewpoint.SnapshotOnly = true;
+            viewpoint.ContextKind = "document2d";
+            return;
+        }
+        var box = CaptureTwoDimensionalClippingBox(view, frame, right, up, forward);
         payload.isModel2D = true;
         payload.coordinateFrame = ThreeDimensionalFrame;
-        payload.targetDistanceMetres = distance * FeetToMeters;
         viewpoint.Camera = TransformCamera(camera, InternalToSharedTransform(Document));
         viewpoint.ClippingPlanesJson = CaptureBoxJson(box);
         viewpoint.ClippingPlanes = CaptureSharedBoxPlanes(box);
         viewpoint.ContextKind = "model2d";
-        viewpoint.DisplayName = TwoDimensionalViewLabel(view) + " « " + view.Name + " »";
     }
 
     private static BcfCamera Camera(XYZ eye, XYZ forward, XYZ up, bool orthographic) => new BcfCamera
