@@ -177,8 +177,8 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
                 throw new InvalidOperationException("Cette feuille ou vue de dessin reste consultable comme image ; elle ne peut être ouverte que dans son document Revit d'origine.");
         }
 
-        var view = EnsureThreeDimensionalView();
         var camera = CameraInInternalCoordinates(viewpoint);
+        var view = EnsureThreeDimensionalView();
         var eye = new XYZ(camera.ViewPointX / FeetToMeters, camera.ViewPointY / FeetToMeters, camera.ViewPointZ / FeetToMeters);
         var forward = Normalize(new XYZ(camera.DirectionX, camera.DirectionY, camera.DirectionZ), XYZ.BasisZ.Negate());
         // Revit needs an up direction exactly perpendicular to the view direction.

@@ -174,8 +174,6 @@ namespace Autodesk.Revit.DB
         internal Parameter(Element element, string key) { _element = element; _key = key; }
         public bool IsReadOnly => false;
         public string AsString() => _element.Values.TryGetValue(_key, out var value) ? value as string : null;
-        public double AsDouble() => _element.Values.TryGetValue(_key, out var value) && value is double number ? number : 0;
-        public int AsInteger() => _element.Values.TryGetValue(_key, out var value) && value is int number ? number : 0;
         public bool Set(string value) => Store(value);
         public bool Set(double value) => Store(value);
         public bool Set(int value) => Store(value);
@@ -228,7 +226,7 @@ namespace Autodesk.Revit.DB
         public bool Visible { get; set; }
     }
 
-    public class Definitions : IEnumerable<Definition>
+    public class Definitions
     {
         private readonly List<Definition> _items = new List<Definition>();
         public Definition this[string name] => _items.FirstOrDefault(item => item.Name == name);
@@ -239,9 +237,6 @@ namespace Autodesk.Revit.DB
             _items.Add(definition);
             return definition;
         }
-
-        public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class DefinitionGroup
@@ -261,17 +256,14 @@ namespace Autodesk.Revit.DB
     /// <summary>The stand-in keeps the definitions in memory, one set per shared parameter file path.</summary>
     public class DefinitionFile
     {
-        public string Filename { get; internal set; }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
     }
 
-    public class CategorySet : IEnumerable<Category>
+    public class CategorySet
     {
         private readonly List<Category> _items = new List<Category>();
         public bool Insert(Category category) { if (category == null || _items.Contains(category)) return false; _items.Add(category); return true; }
-        public bool Contains(Category category) => _items.Contains(category);
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal bool Contains(Category category) => _items.Contains(category);
     }
 
     public abstract class Binding { }
@@ -308,7 +300,6 @@ namespace Autodesk.Revit.DB
         public void Reset() => _position = -1;
         public bool MoveNext() => ++_position < _items.Count;
         public Definition Key => _position >= 0 && _position < _items.Count ? _items[_position].Key : null;
-        public Binding Current => _position >= 0 && _position < _items.Count ? _items[_position].Value : null;
     }
 
     public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
@@ -348,7 +339,7 @@ namespace Autodesk.Revit.ApplicationServices
             lock (SharedFiles)
             {
                 if (!SharedFiles.TryGetValue(SharedParametersFilename, out var file))
-                    SharedFiles[SharedParametersFilename] = file = new DefinitionFile { Filename = SharedParametersFilename };
+                    SharedFiles[SharedParametersFilename] = file = new DefinitionFile();
                 return file;
             }
         }

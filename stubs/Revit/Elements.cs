@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum BuiltInCategory : long { OST_GenericModel = -2000151, OST_RvtLinks = -2001352, OST_Walls = -2000011 }
+    public enum BuiltInCategory : long { OST_GenericModel = -2000151 }
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public class Category
@@ -62,8 +62,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Parameter get_Parameter(BuiltInParameter parameterId) => new Parameter(this, "builtin:" + parameterId);
-        /// <summary>Stand-in only: sets a named parameter's value without a transaction.</summary>
-        public void SetParameterValue(string name, object value) => Values[name] = value;
         public bool IsHidden(View view) => view != null && view.HiddenElements.Contains(Id);
 
         internal void ResetState()
@@ -238,7 +236,6 @@ namespace Autodesk.Revit.DB
 
         public bool ContainsType(string id) => _types.ContainsKey(id);
         public void AddDefinitionType(string id, ElementId typeId) => _types[id] = typeId;
-        public ElementId FindDefinitionType(string id) => _types.TryGetValue(id, out var typeId) ? typeId : ElementId.InvalidElementId;
     }
 
     public class DirectShape : Element

@@ -133,10 +133,8 @@ namespace Autodesk.Revit.UI
     /// <summary>Raise marks the event pending; the stand-in has no idle loop that runs it.</summary>
     public class ExternalEvent : IDisposable
     {
-        private ExternalEvent(IExternalEventHandler handler) { Handler = handler; }
-        internal IExternalEventHandler Handler { get; }
         public bool IsPending { get; private set; }
-        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent();
         public ExternalEventRequest Raise() { IsPending = true; return ExternalEventRequest.Accepted; }
         public void Dispose() => IsPending = false;
     }

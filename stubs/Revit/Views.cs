@@ -84,7 +84,6 @@ namespace Autodesk.Revit.DB
         public void SetFilterVisibility(ElementId filterId, bool visibility) { Document.EnsureModifiable(); _filters[filterId] = visibility; }
         public void UnhideElements(ICollection<ElementId> elementIds) { Document.EnsureModifiable(); foreach (var id in elementIds) HiddenElements.Remove(id); }
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings settings) { Document.EnsureModifiable(); Overrides[elementId] = settings; }
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => Overrides.TryGetValue(elementId, out var settings) ? settings : new OverrideGraphicSettings();
         public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visible) => Document.EnsureModifiable();
     }
 
