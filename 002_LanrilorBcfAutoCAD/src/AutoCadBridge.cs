@@ -31,7 +31,7 @@ internal sealed class AutoCadBridge : ILanrilorViewHost {
     /// moment, and null when none is open.
     /// </summary>
     private Document? Document => Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-    public LanrilorHostKind HostKind => LanrilorHostKind.AutoCad;
+    public LanrilorHostKind HostKind => LanrilorHostKind.AutoCad2D;
     public bool HasDocument => Document != null;
     public string DocumentPath => Document?.Database?.Filename ?? string.Empty;
     public string DocumentTitle => Document?.Name ?? "Plan AutoCAD";
