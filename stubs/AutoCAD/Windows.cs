@@ -24,12 +24,8 @@ public sealed class PaletteSet : IDisposable {
     private readonly List<KeyValuePair<string, System.Windows.UIElement>> _visuals = [];
 
     public PaletteSet(string name, Guid id) {
-        Name = name;
-        Id = id;
     }
 
-    public string Name { get; }
-    public Guid Id { get; }
     public Size MinimumSize { get; set; }
     public Size Size { get; set; }
     public PaletteSetStyles Style { get; set; }
