@@ -74,24 +74,31 @@ public sealed class Document {
 
     /// <summary>
     /// Runs the command the string names (up to its first space) through the [CommandMethod]
-    /// methods of the loaded add-ins; an unknown command does nothing.
+    /// methods of the loaded add-ins; an unknown command does nothing. A class whose methods
+    /// can't be read here (WPF is missing under Mono) is skipped.
     /// </summary>
     public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) {
         var name = (command ?? string.Empty).Trim().Split(' ')[0];
-        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies()) {
-            Type[] types;
+        var addIns = AppDomain.CurrentDomain.GetAssemblies().Where(assembly => assembly.GetReferencedAssemblies().Any(reference => reference.Name == typeof(CommandMethodAttribute).Assembly.GetName().Name));
+        foreach (var type in addIns.SelectMany(LoadableTypes)) {
+            MethodInfo method;
             try {
-                types = assembly.GetTypes();
-            } catch (ReflectionTypeLoadException ex) {
-                types = ex.Types.Where(type => type != null).ToArray();
+                method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                    .FirstOrDefault(item => string.Equals(item.GetCustomAttribute<CommandMethodAttribute>()?.GlobalName, name, StringComparison.OrdinalIgnoreCase));
+            } catch (SystemException ex) when (ex is IOException || ex is TypeLoadException) {
+                continue;
             }
-            foreach (var type in types) {
-                foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)) {
-                    if (!string.Equals(method.GetCustomAttribute<CommandMethodAttribute>()?.GlobalName, name, StringComparison.OrdinalIgnoreCase)) continue;
-                    method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), null);
-                    return;
-                }
-            }
+            if (method is null) continue;
+            method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), null);
+            return;
+        }
+    }
+
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly) {
+        try {
+            return assembly.GetTypes();
+        } catch (ReflectionTypeLoadException ex) {
+            return ex.Types.Where(type => type != null);
         }
     }
 }
