@@ -228,18 +228,26 @@ namespace Lanrilor.Bcf.Tests.Portal
         }
 
         [Fact]
-        public async Task FloorPlansOfTheTopicsLevelAreListedWithTheirPreview()
+        public async Task FloorPlanCalibrationIsSavedAndTheReportListsThePlanOfTheTopicsLevel()
         {
             var identity = await SignIn(Manager, ManagerPassword);
+            var plans = new Lanrilor.Bcf.Navisworks.PlanPortalClient(_server.BaseUrl, "prj-horizon", "SYN");
+            var plan = (await plans.ListAsync(identity)).Single();
+            var anchors = new[] { new Lanrilor.Bcf.Navisworks.PlanVisualAnchor { x = 0, y = 0, u = 0.1, v = 0.9 }, new Lanrilor.Bcf.Navisworks.PlanVisualAnchor { x = 30, y = 0, u = 0.8, v = 0.9 }, new Lanrilor.Bcf.Navisworks.PlanVisualAnchor { x = 0, y = 20, u = 0.1, v = 0.2 } };
+
+            var saved = await plans.SaveCalibrationAsync(identity, plan, anchors, 4.2);
+            Assert.Equal(plan.calibrationRevision + 1, saved.calibrationRevision);
+            var stale = await Assert.ThrowsAsync<InvalidOperationException>(() => plans.SaveCalibrationAsync(identity, plan, anchors, 4.2));
+            Assert.Contains("(409)", stale.Message);
+
+            // The report client of the desktop panel picks the plan of the topics' level.
             var client = Activator.CreateInstance(Type.GetType("Lanrilor.Bcf.Desktop.LanrilorReportPlanClient, Lanrilor.Bcf.Desktop", true), _server.BaseUrl, "prj-horizon");
             var options = new LanrilorReportOptions();
             var topics = new List<BcfTopic> { new BcfTopic { Zone = "Niveau R+1" }, new BcfTopic { Zone = "RDC" } };
-
             await (Task)client.GetType().GetMethod("EnrichAsync").Invoke(client, new object[] { options, identity, topics, CancellationToken.None });
-
-            var plan = options.Plans.Single();
-            Assert.Equal("PLN-TH-R1", plan.Reference);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plan-preview.png")), plan.PreviewPng);
+            var reported = options.Plans.Single();
+            Assert.Equal(new[] { 30d, 0.8 }, new[] { reported.Anchors[1].X, reported.Anchors[1].U });
+            Assert.Equal(await plans.PreviewAsync(identity, plan.id), reported.PreviewPng);
         }
     }
 }
