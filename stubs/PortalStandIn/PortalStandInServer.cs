@@ -689,7 +689,8 @@ namespace PortalStandIn
                 var page = int.Parse(field("page"), CultureInfo.InvariantCulture);
                 var planId = "plan-" + sha.Substring(0, 16) + "-p" + page;
                 WriteBlob(projectId + "/plan-preview/" + planId, preview);
-                list.RemoveAll(item => S((J)item, "id") == planId);
+                // One plan per level: a new PDF or index replaces the level's plan, whose PDF stays in storage.
+                list.RemoveAll(item => S((J)item, "id") == planId || LevelKey(S((J)item, "level")) == LevelKey(field("level")));
                 var plan = new J { ["id"] = planId, ["level"] = field("level"), ["reference"] = field("reference"), ["index"] = field("index"), ["page"] = page, ["calibrationRevision"] = 0, ["anchors"] = new List<object>(), ["levelElevation"] = null, ["pdfPath"] = field("pdfPath"), ["previewBlob"] = projectId + "/plan-preview/" + planId };
                 list.Add(plan);
                 Reply(context, 200, new J { ["ok"] = true, ["plan"] = plan });
@@ -697,6 +698,8 @@ namespace PortalStandIn
             }
             throw new Refusal(405, "Méthode non prise en charge.");
         }
+
+        static string LevelKey(string level) { return Regex.Replace(Regex.Replace((level ?? string.Empty).Trim(), "^niveau\\s+", string.Empty, RegexOptions.IgnoreCase), "\\s+", string.Empty).ToUpperInvariant(); }
 
         static Dictionary<string, byte[]> Multipart(HttpListenerContext context)
         {

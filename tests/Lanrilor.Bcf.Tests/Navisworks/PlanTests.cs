@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Lanrilor.Bcf.Core;
@@ -63,7 +64,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
         }
 
         [Fact]
-        public async Task TopicIsLocatedOnTheCalibratedPlanAndTheReportPinsIt()
+        public async Task UploadedPlanIsCalibratedLocatesATopicAndTheReportPinsIt()
         {
             var data = Path.Combine(Path.GetTempPath(), "lanrilor-plans-" + Guid.NewGuid().ToString("N"));
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -81,7 +82,19 @@ namespace Lanrilor.Bcf.Tests.Navisworks
                     var topic = new BcfTopic { Index = 7, Zone = "Niveau R+1", PlanLocation = new BcfPlanLocation { X = 5, Y = 2, Z = 3.1, Level = "R+1", ElementIfcGuid = "2O2Fr$t4X7Zf8NOew3FLOH" } };
                     var outside = new BcfTopic { Index = 8, Zone = "R+1", PlanLocation = new BcfPlanLocation { X = 25, Y = 2, Level = "R+1", ElementId = "4711" } };
 
+                    // The stand-in holds no HTTPS storage: the PDF is already there under its sha256.
+                    var pdf = OnePagePdf(400, 200);
+                    Directory.CreateDirectory(server.PlanPdfFolder);
+                    string sha;
+                    using (var hash = SHA256.Create()) sha = string.Concat(hash.ComputeHash(pdf).Select(b => b.ToString("x2")));
+                    File.WriteAllBytes(Path.Combine(server.PlanPdfFolder, sha + ".pdf"), pdf);
+                    var path = Path.Combine(data, "PLN-TH-R1.pdf");
+                    File.WriteAllBytes(path, pdf);
+                    using (var preview = await PlanPdfRenderer.RenderAsync(path, 1))
+                        Assert.Equal("C", (await client.UploadAsync(identity, "Niveau R+1", "PLN-TH-R1", "C", 1, path, preview)).index);
+                    // The new PDF replaces the level's plan.
                     var plan = (await client.ListAsync(identity)).Single();
+                    Assert.Equal("C", plan.index);
                     Assert.Equal("Point enregistré, mais le plan de ce niveau est à caler.", PlanLocationCatalog.FromPlans(new[] { plan }).Evaluate(topic).Detail);
 
                     // The overlay at 10 px per metre covers the model from (0, 0) to (20, 20).
@@ -97,7 +110,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
 
                     // The portal gives no signed PDF URL here, so the report takes the preview.
                     var reportPlan = (await PlanReportBuilder.LoadAsync(client, identity, new[] { topic, outside })).Single();
-                    Assert.NotNull(reportPlan.PreviewPng);
+                    using (var preview = new Bitmap(new MemoryStream(reportPlan.PreviewPng))) Assert.Equal(2000, preview.Width);
                     var pin = LanrilorReportPlans.Project(reportPlan, topic.PlanLocation).Value;
                     Assert.Equal(0.25, pin.X, 4);
                     Assert.Equal(0.9, pin.Y, 4);
