@@ -3,8 +3,9 @@
  *   mono NavisworksHost.exe <document.json> <Lanrilor.Bcf.Navisworks.dll>
  * It opens the stand-in document (see ../Navisworks/DocumentFile.cs), shows its active view as a
  * plain image in a main window, passes clicks and keys to the active custom tool plug-in, and
- * loads the plug-in assembly. The Desktop dock pane is WPF, which does not run under Mono, so the
- * host does what that pane's "additional tools" command does: it asks the plug-in's Navisworks
+ * loads the plug-in assembly. It leaves Gui.MainWindow unset: the plug-in then brings no host
+ * window forward (that goes through user32, absent under Mono). The Desktop dock pane is WPF,
+ * which does not run under Mono, so the host does what that pane's "additional tools" command does: it asks the plug-in's Navisworks
  * desktop adapter to open its tools window (the BcfPane window).
  */
 using System;
@@ -31,7 +32,6 @@ namespace NavisworksHost
             var view = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Normal };
             var main = new Form { Text = "Navisworks (stand-in) — " + document.Title, Size = new Size(1100, 760), KeyPreview = true };
             main.Controls.Add(view);
-            Autodesk.Navisworks.Api.Application.Gui.MainWindow = main;
             var redraw = new System.Windows.Forms.Timer { Interval = 500 };
             redraw.Tick += (sender, e) =>
             {
