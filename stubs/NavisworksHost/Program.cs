@@ -5,8 +5,8 @@
  * plain image in a main window, passes clicks and keys to the active custom tool plug-in, and
  * loads the plug-in assembly. It leaves Gui.MainWindow unset: the plug-in then brings no host
  * window forward (that goes through user32, absent under Mono). The Desktop dock pane is WPF,
- * which does not run under Mono, so the host does what that pane's "additional tools" command does: it asks the plug-in's Navisworks
- * desktop adapter to open its tools window (the BcfPane window).
+ * which does not run under Mono, so the host does what that pane's "additional tools" command
+ * does: it asks the plug-in's Navisworks desktop adapter to open its tools window (BcfPane).
  */
 using System;
 using System.Drawing;
