@@ -43,7 +43,8 @@ namespace Autodesk.Navisworks.Api
                 text.AppendLine("\t\tVertices: *" + vertices.Count + " {\n\t\t\ta: " + string.Join(",", vertices.Select(Number)) + "\n\t\t}");
                 text.AppendLine("\t\tPolygonVertexIndex: *" + faces.Length + " {\n\t\t\ta: " + string.Join(",", faces) + "\n\t\t}");
                 text.AppendLine("\t\tGeometryVersion: 124\n\t}");
-                text.AppendLine("\tModel: " + model + ", \"Model::" + name + "\", \"Mesh\" {\n\t\tVersion: 232\n\t}");
+                // DefaultAttributeIndex 0 makes the connected geometry the node's attribute; readers default it to -1.
+                text.AppendLine("\tModel: " + model + ", \"Model::" + name + "\", \"Mesh\" {\n\t\tVersion: 232\n\t\tProperties70:  {\n\t\t\tP: \"DefaultAttributeIndex\", \"int\", \"Integer\", \"\",0\n\t\t}\n\t}");
                 connections.AppendLine("\tC: \"OO\"," + geometry + "," + model);
                 connections.AppendLine("\tC: \"OO\"," + model + ",0");
             }

@@ -9,6 +9,7 @@ using Xunit;
 namespace Lanrilor.Bcf.Tests.Navisworks
 {
     /// <summary>Capture and restore through NavisworksBridge on the Navisworks stand-in.</summary>
+    [Collection("Portal")]
     public sealed class NavisworksBridgeTests : IDisposable
     {
         private const string SavedGuid = "6f0b3a52-9a1e-4d2c-8f4e-2b7c1d9e0a11";
