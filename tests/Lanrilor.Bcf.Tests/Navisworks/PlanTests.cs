@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -67,13 +66,8 @@ namespace Lanrilor.Bcf.Tests.Navisworks
         public async Task UploadedPlanIsCalibratedLocatesATopicAndTheReportPinsIt()
         {
             var data = Path.Combine(Path.GetTempPath(), "lanrilor-plans-" + Guid.NewGuid().ToString("N"));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using (var server = new PortalStandInServer(null, data))
+            using (var server = Portal.PortalTests.StartStandIn(data))
             {
-                server.Start(port);
                 var auth = new PortalAuthService(server.BaseUrl);
                 try
                 {

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,12 +32,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
   { ""fileName"": ""structure.nwc"", ""root"": { ""name"": ""Structure"", ""children"": [ { ""name"": ""Dalle"", ""box"": [0, 0, 3000, 12000, 8000, 3250] } ] } },
   { ""fileName"": ""cvc.nwc"", ""root"": { ""name"": ""CVC"", ""children"": [ { ""name"": ""Gaine"", ""box"": [2000, 2000, 3250, 2600, 2600, 6000] } ] } } ] }");
             Autodesk.Navisworks.Api.Application.Open(path);
-            _server = new PortalStandInServer(null, Path.Combine(_root, "portal"));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _server.Start(port);
+            _server = Portal.PortalTests.StartStandIn(Path.Combine(_root, "portal"));
         }
 
         public void Dispose()

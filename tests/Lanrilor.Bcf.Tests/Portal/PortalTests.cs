@@ -28,12 +28,19 @@ namespace Lanrilor.Bcf.Tests.Portal
 
         public PortalTests()
         {
-            _server = new PortalStandInServer(null, Path.Combine(_temp, "portal"));
+            _server = StartStandIn(Path.Combine(_temp, "portal"));
+        }
+
+        /// <summary>Starts the portal stand-in on a free loopback port, keeping its data in the given folder.</summary>
+        internal static PortalStandInServer StartStandIn(string data)
+        {
+            var server = new PortalStandInServer(null, data);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _server.Start(port);
+            server.Start(port);
+            return server;
         }
 
         public void Dispose()
