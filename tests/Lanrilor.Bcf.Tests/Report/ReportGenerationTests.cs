@@ -68,6 +68,8 @@ namespace Lanrilor.Bcf.Tests.Report
         {
             var plan = new LanrilorReportPlan { Level = "R+1", Reference = "PLN-01", Index = "B", PreviewPng = Png, Anchors = new[] {
                 new LanrilorReportPlanAnchor { X = 0, Y = 0, U = 0, V = 0 }, new LanrilorReportPlanAnchor { X = 100, Y = 0, U = 1, V = 0 }, new LanrilorReportPlanAnchor { X = 0, Y = 100, U = 0, V = 1 } } };
+            // Due dates are shown as the project's day in Paris: 23:30 UTC on 2 March is 3 March there.
+            _store.Topics[1].DueDate = new DateTime(2026, 3, 2, 23, 30, 0, DateTimeKind.Utc);
             var report = Generate(_store.Topics, new LanrilorReportOptions { IncludeAllSourceTopics = true, Plans = new List<LanrilorReportPlan> { plan } }, out var bcfPath);
 
             Assert.Equal(3, report.TopicCount);
@@ -86,6 +88,7 @@ namespace Lanrilor.Bcf.Tests.Report
             Assert.Equal(4, rows.Length);
             Assert.StartsWith("\"001\";\"" + _store.Topics[0].Guid + "\";\"R+1\";\"CVC\";\"Entreprise A\"", rows[1]);
             Assert.EndsWith("\"Carla\";\"Trémie validée\"", rows[1]);
+            Assert.Contains(";\"03/03/2026\";", rows[2]);
 
             using (var zip = ZipFile.OpenRead(bcfPath))
             {
