@@ -129,6 +129,7 @@ namespace Lanrilor.Bcf.Navisworks
                     _auditTrail.Text = "—";
                     _viewSelector.Items.Clear();
                     UpdateIdentityLabels();
+                    _comments.TopIndex = 0;
                     _comments.Items.Clear();
                     DisposeSnapshot();
                     return;
@@ -405,7 +406,10 @@ namespace Lanrilor.Bcf.Navisworks
         /// </summary>
         private void LoadComments(BcfTopic topic)
         {
-            // Filled through Items: Mono's ListBox throws when a non-empty data source is set.
+            // Filled through Items: Mono's ListBox throws when a non-empty data source is set. A
+            // selection made while the list shows no row leaves Mono's list scrolled past its last
+            // item, and clearing the selection or the items then throws: it is scrolled back first.
+            _comments.TopIndex = 0;
             _comments.Items.Clear();
             _comments.Items.AddRange(topic.Comments.Where(c => !c.IsDeleted).OrderByDescending(c => c.Date).Cast<object>().ToArray());
             UpdateIdentityLabels();
