@@ -213,7 +213,7 @@ namespace Lanrilor.Bcf.Navisworks
             // Visibility follows the delete right alone, but the button is enabled only when
             // editing is also possible and at least one row is checked.
             if (_permanentDeleteButton != null) { _permanentDeleteButton.Visible = access?.CanDeleteTopics == true; _permanentDeleteButton.Enabled = editable && access?.CanDeleteTopics == true && selectedCount > 0; }
-            if (_deleteTopicButton != null) _deleteTopicButton.Enabled = editable && selectedCount > 0;
+            if (_deleteTopicButton != null) _deleteTopicButton.Enabled = (editable || (_portalSyncReady && access?.CanCommentTopics == true)) && selectedCount > 0;
             // A decision applies to exactly one topic, so it is disabled for multi-selection as
             // well as for no selection.
             if (_decisionButton != null) _decisionButton.Enabled = editable && selectedCount == 1;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Lanrilor.Bcf.Core;
 using Lanrilor.Bcf.Navisworks;
@@ -54,31 +56,48 @@ namespace Lanrilor.Bcf.Tests.Navisworks
         }
 
         /// <summary>
-        /// Runs the script on a thread of its own with a WinForms message loop, as the host runs the
-        /// pane; waits go through the loop, so the script goes on inside the window's modal dialogs.
+        /// One UI thread for every window test, with its WinForms message loop: Mono marshals all
+        /// WinForms posts through the first thread that used them, so that thread must outlive them.
+        /// </summary>
+        static readonly Lazy<SynchronizationContext> UiThread = new Lazy<SynchronizationContext>(() =>
+        {
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return context;
+        });
+
+        /// <summary>
+        /// Runs the script on the UI thread, as the host runs the pane; waits go through the message
+        /// loop, so the script goes on inside the window's modal dialogs. The windows left open are
+        /// closed at its end.
         /// </summary>
         static void RunWindow(Func<Task> script)
         {
             Exception failure = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            ThreadExceptionEventHandler unhandled = (sender, e) => failure = failure ?? e.Exception;
+            UiThread.Value.Post(state =>
             {
-                ThreadExceptionEventHandler unhandled = (sender, e) => failure = failure ?? e.Exception;
                 System.Windows.Forms.Application.ThreadException += unhandled;
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                bool done = false;
                 script().ContinueWith(task =>
                 {
                     if (task.IsFaulted) failure = failure ?? task.Exception.InnerException;
                     foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
-                    done = true;
+                    System.Windows.Forms.Application.ThreadException -= unhandled;
+                    done.Set();
                 }, TaskScheduler.FromCurrentSynchronizationContext());
-                // The loop ends once the script has closed the windows and their modal loops have unwound.
-                while (!done || System.Windows.Forms.Application.OpenForms.Count > 0) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
-                System.Windows.Forms.Application.ThreadException -= unhandled;
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "The window script did not end.");
+            }, null);
+            Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "The window script did not end.");
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
@@ -123,6 +142,15 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             var window = await Await(Pane);
             await Until(() => Texts(window).Contains("Session partagée à jour") || Texts(window).Contains("mis à jour depuis le portail") || Texts(window).Contains("Aucun registre central"), "first pull");
             return All(window).OfType<BcfPane>().Single();
+        }
+
+        /// <summary>Every text the pane's status line shows from now on.</summary>
+        static List<string> Statuses(BcfPane pane)
+        {
+            var seen = new List<string>();
+            var label = Field<ToolStripStatusLabel>(pane, "_statusLabel");
+            label.TextChanged += (sender, e) => seen.Add(label.Text);
+            return seen;
         }
 
         static void SelectRow(DataGridView grid, int row)
@@ -175,6 +203,32 @@ namespace Lanrilor.Bcf.Tests.Navisworks
                 await Task.Delay(200);
                 Assert.Single(comments.Items);
             });
+        }
+
+        /// <summary>The topics of the SYN register as the stand-in stored them.</summary>
+        List<Dictionary<string, object>> StoredTopics()
+        {
+            var state = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(_root, "portal", "state.json")));
+            return ((ArrayList)((Dictionary<string, object>)((Dictionary<string, object>)state["registers"])["prj-horizon|SYN"])["topics"]).Cast<Dictionary<string, object>>().ToList();
+        }
+
+        [Fact]
+        public async Task ACompanyContributorProposesTheClosureOfATopic()
+        {
+            await PublishTopics(new BcfTopic { Index = 1, Title = "Réservation gaine" });
+            RunWindow(async () =>
+            {
+                var pane = await OpenPhase("karim.benali@example.test", "Lot12-Courants");
+                var window = pane.FindForm();
+                var grid = Field<DataGridView>(pane, "_grid");
+                await Until(() => grid.Rows.Count == 1, "topic listed");
+                SelectRow(grid, 0);
+                var statuses = Statuses(pane);
+                Click(window, "Proposer la clôture");
+                Click(await Await("Proposer la clôture"), "Yes");
+                await Until(() => statuses.Any(text => text.StartsWith("Clôture proposée")), "proposal shown");
+            });
+            Assert.Equal("Karim Benali", StoredTopics().Single()["resolutionProposedBy"]);
         }
     }
 }
