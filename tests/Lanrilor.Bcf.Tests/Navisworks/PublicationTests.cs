@@ -92,6 +92,10 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             Assert.Equal(new[] { "Structure", "CVC" }, fragments.Select(fragment => (string)fragment["label"]));
             Assert.Equal(models.Select(model => Sha(model.GlbPath)), fragments.Select(fragment => (string)fragment["sha256"]));
             Assert.Equal(models.Select(model => new FileInfo(model.GlbPath).Length), fragments.Select(fragment => Convert.ToInt64(fragment["byteLength"])));
+            // Each fragment is an object of its own in the portal's storage, holding that fragment's GLB.
+            Assert.Equal(2, fragments.Select(fragment => fragment["objectPath"]).Distinct().Count());
+            using (var sha = SHA256.Create())
+                Assert.All(fragments, fragment => Assert.Equal(fragment["sha256"], Sha(Path.Combine(_root, "portal", "blobs", string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("object/" + fragment["objectPath"])).Select(value => value.ToString("x2")))))));
             var listed = (await review.FetchAsync(identity, access)).modelRevisions.Single();
             Assert.Equal(Sha(nwd), listed.sha256);
             Assert.Equal(revision.viewerManifestPath, listed.viewerManifestPath);
