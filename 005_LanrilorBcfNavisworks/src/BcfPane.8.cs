@@ -367,8 +367,10 @@ namespace Lanrilor.Bcf.Navisworks
                                 PluginLog.Write("Le rapport généré n'a pas pu être marqué comme publié sur le portail.", publishError);
                             }
                         }
-                        // UseShellExecute opens the HTML in the default handler for .html files.
-                        Process.Start(new ProcessStartInfo { FileName = report.HtmlPath, UseShellExecute = true });
+                        // UseShellExecute opens the HTML in the default handler for .html files; a
+                        // failure to open it is logged only, like the publish failure above.
+                        try { Process.Start(new ProcessStartInfo { FileName = report.HtmlPath, UseShellExecute = true }); }
+                        catch (Exception openError) { PluginLog.Write("Le compte rendu généré n'a pas pu être ouvert.", openError); }
                         SetStatus(report.TopicCount + " sujet(s) diffuses : compte rendu, registre CSV et BCFZIP.");
                         MessageBox.Show("Dossier de reunion genere :" + Environment.NewLine + Environment.NewLine +
                             Path.GetFileName(report.HtmlPath) + Environment.NewLine +
@@ -463,7 +465,8 @@ namespace Lanrilor.Bcf.Navisworks
                     // The archive is built from reportStore. Unlike the meeting report, no outbox
                     // flush and no portal publish follow.
                     new BcfZipService(_repository.AssetsPath).Export(bcfPath, reportStore, topics);
-                    Process.Start(new ProcessStartInfo { FileName = report.HtmlPath, UseShellExecute = true });
+                    try { Process.Start(new ProcessStartInfo { FileName = report.HtmlPath, UseShellExecute = true }); }
+                    catch (Exception openError) { PluginLog.Write("Le rapport entreprise généré n'a pas pu être ouvert.", openError); }
                     SetStatus(report.TopicCount + " sujet(s) autorisé(s) exporté(s) dans le rapport entreprise.");
                     MessageBox.Show("Extrait BCF entreprise généré :" + Environment.NewLine + Environment.NewLine +
                         Path.GetFileName(report.HtmlPath) + Environment.NewLine +

@@ -118,7 +118,13 @@ namespace Lanrilor.Bcf.Tests.Navisworks
         static Button Button(Form form, string text) { return All(form).OfType<Button>().First(button => button.Visible && button.Text.Trim().StartsWith(text)); }
 
         /// <summary>Clicks as the user does: the handler runs from the message loop, so a dialog it opens does not stop the script.</summary>
-        static void Click(Form form, string text) { var button = Button(form, text); Assert.True(button.Enabled, text + " is disabled."); form.BeginInvoke(new Action(button.PerformClick)); }
+        static void Click(Form form, string text)
+        {
+            var button = All(form).OfType<Button>().FirstOrDefault(candidate => candidate.Visible && candidate.Text.Trim().StartsWith(text));
+            var item = All(form).OfType<ToolStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>()).FirstOrDefault(candidate => candidate.Text.Trim() == text);
+            Assert.True(button?.Enabled ?? item.Enabled, text + " is disabled.");
+            form.BeginInvoke(new Action(() => { if (button != null) button.PerformClick(); else item.PerformClick(); }));
+        }
 
         static T Field<T>(object owner, string name) { return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner); }
 
@@ -229,6 +235,26 @@ namespace Lanrilor.Bcf.Tests.Navisworks
                 await Until(() => statuses.Any(text => text.StartsWith("Clôture proposée")), "proposal shown");
             });
             Assert.Equal("Karim Benali", StoredTopics().Single()["resolutionProposedBy"]);
+        }
+        [Fact]
+        public async Task TheMeetingReportEndsWithItsSuccessMessage()
+        {
+            await PublishTopics(new BcfTopic { Index = 1, Title = "Réservation gaine" });
+            RunWindow(async () =>
+            {
+                var pane = await OpenPhase("claire.martin@example.test", "Synthese-2041");
+                var window = pane.FindForm();
+                var statuses = Statuses(pane);
+                Click(window, "Compte rendu");
+                Click(await Await("Générer le dossier"), "Générer le dossier");
+                // Mono's save dialog: the path is typed in its file name box.
+                var save = await Await("Enregistrer le dossier de reunion");
+                All(save).OfType<ComboBox>().Last(box => box.Visible && box.DropDownStyle != ComboBoxStyle.DropDownList).Text = Path.Combine(_root, "CR.html");
+                Click(save, "Save");
+                Click(await Await("Dossier de reunion"), "OK");
+                Assert.Contains(statuses, text => text.StartsWith("1 sujet(s) diffuses"));
+            });
+            Assert.True(File.Exists(Path.Combine(_root, "CR_REGISTRE.csv")) && File.Exists(Path.Combine(_root, "CR.bcfzip")));
         }
     }
 }
