@@ -483,11 +483,12 @@ namespace Lanrilor.Bcf.Navisworks
             var repository = _repository;
             var sync = _portalSync;
             int unavailable = 0;
-            // Viewpoints are grouped by asset id ignoring case and only the first of each group is
-            // kept, so each image is fetched once.
-            var viewpoints = remote.topics.SelectMany(topic => topic?.viewpoints ?? new PortalBcfRemoteViewpoint[0]).Where(viewpoint => viewpoint != null && !string.IsNullOrWhiteSpace(viewpoint.snapshotAssetId)).GroupBy(viewpoint => viewpoint.snapshotAssetId, StringComparer.OrdinalIgnoreCase).Select(group => group.First()).ToList();
-            foreach (var viewpoint in viewpoints)
+            // Viewpoints are grouped by asset id ignoring case, so each image is fetched once for
+            // the first of its group and every viewpoint of the group gets the cached file.
+            var groups = remote.topics.SelectMany(topic => topic?.viewpoints ?? new PortalBcfRemoteViewpoint[0]).Where(viewpoint => viewpoint != null && !string.IsNullOrWhiteSpace(viewpoint.snapshotAssetId)).GroupBy(viewpoint => viewpoint.snapshotAssetId, StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (var group in groups)
             {
+                var viewpoint = group.First();
                 string fileName = viewpoint.snapshotAssetId + ".png";
                 string destination = repository.GetSnapshotPath(fileName);
                 try
@@ -504,9 +505,9 @@ namespace Lanrilor.Bcf.Navisworks
                         Directory.CreateDirectory(Path.GetDirectoryName(destination));
                         File.WriteAllBytes(destination, bytes);
                     }
-                    // Records the cached file name on the remote viewpoint for
+                    // Records the cached file name on the remote viewpoints for
                     // HydratePortalSnapshotFiles to read.
-                    viewpoint.localSnapshotFile = fileName;
+                    foreach (var member in group) member.localSnapshotFile = fileName;
                 }
                 catch (Exception ex)
                 {

@@ -256,5 +256,26 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             });
             Assert.True(File.Exists(Path.Combine(_root, "CR_REGISTRE.csv")) && File.Exists(Path.Combine(_root, "CR.bcfzip")));
         }
+        [Fact]
+        public async Task ViewsSharingOneImageKeepItThroughPullAndSync()
+        {
+            var assets = Path.Combine(_root, "assets");
+            Directory.CreateDirectory(assets);
+            using (var image = new System.Drawing.Bitmap(4, 4)) image.Save(Path.Combine(assets, "vue.png"), System.Drawing.Imaging.ImageFormat.Png);
+            await PublishTopics(new BcfTopic { Index = 1, Title = "Réservation gaine", Viewpoint = new BcfViewpoint { DisplayName = "Vue principale", SnapshotFile = "vue.png" },
+                AdditionalViewpoints = { new BcfViewpoint { DisplayName = "Vue secondaire 1", SnapshotFile = "vue.png" } } });
+            RunWindow(async () =>
+            {
+                var pane = await OpenPhase("claire.martin@example.test", "Synthese-2041");
+                var topic = Field<BcfProjectStore>(pane, "_store").Topics.Single();
+                Assert.All(new[] { topic.Viewpoint }.Concat(topic.AdditionalViewpoints), viewpoint => Assert.Equal(topic.Viewpoint.SnapshotFile, viewpoint.SnapshotFile));
+                Assert.True(File.Exists(Field<ProjectRepository>(pane, "_repository").GetSnapshotPath(topic.Viewpoint.SnapshotFile)));
+                var statuses = Statuses(pane);
+                Click(pane.FindForm(), "Synchroniser");
+                await Until(() => statuses.Any(text => text.StartsWith("Session synchronisée")), "register published");
+            });
+            var stored = (ArrayList)StoredTopics().Single()["viewpoints"];
+            Assert.Equal(2, stored.Cast<Dictionary<string, object>>().Select(viewpoint => viewpoint["snapshotAssetId"]).Where(id => !string.IsNullOrEmpty(id as string)).Count());
+        }
     }
 }
