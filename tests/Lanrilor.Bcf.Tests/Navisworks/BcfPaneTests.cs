@@ -236,6 +236,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             });
             Assert.Equal("Karim Benali", StoredTopics().Single()["resolutionProposedBy"]);
         }
+
         [Fact]
         public async Task TheMeetingReportEndsWithItsSuccessMessage()
         {
@@ -256,6 +257,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             });
             Assert.True(File.Exists(Path.Combine(_root, "CR_REGISTRE.csv")) && File.Exists(Path.Combine(_root, "CR.bcfzip")));
         }
+
         [Fact]
         public async Task ViewsSharingOneImageKeepItThroughPullAndSync()
         {
