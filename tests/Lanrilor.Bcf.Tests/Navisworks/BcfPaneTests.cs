@@ -115,12 +115,12 @@ namespace Lanrilor.Bcf.Tests.Navisworks
 
         static async Task<Form> Await(string title) { await Until(() => Window(title) != null, "window " + title); return Window(title); }
 
-        static Button Button(Form form, string text) { return All(form).OfType<Button>().First(button => button.Visible && button.Text.Trim().StartsWith(text)); }
+        static Button Button(Form form, string text) { return All(form).OfType<Button>().FirstOrDefault(button => button.Visible && button.Text.Trim().StartsWith(text)); }
 
         /// <summary>Clicks as the user does: the handler runs from the message loop, so a dialog it opens does not stop the script.</summary>
         static void Click(Form form, string text)
         {
-            var button = All(form).OfType<Button>().FirstOrDefault(candidate => candidate.Visible && candidate.Text.Trim().StartsWith(text));
+            var button = Button(form, text);
             var item = All(form).OfType<ToolStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>()).FirstOrDefault(candidate => candidate.Text.Trim() == text);
             Assert.True(button?.Enabled ?? item.Enabled, text + " is disabled.");
             form.BeginInvoke(new Action(() => { if (button != null) button.PerformClick(); else item.PerformClick(); }));
