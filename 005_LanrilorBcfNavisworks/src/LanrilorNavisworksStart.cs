@@ -80,12 +80,15 @@ namespace Lanrilor.Bcf.Navisworks
                 return;
             }
             var pane = new BcfPane();
+            var owner = Autodesk.Navisworks.Api.Application.Gui.MainWindow;
+            // It stands in for the host's dock pane, so it covers the working area of its screen.
+            var screen = owner != null ? Screen.FromHandle(owner.Handle) : Screen.FromPoint(Cursor.Position);
             var window = new Form
             {
                 Text = "LANRILOR BCF — Navisworks",
-                Size = new System.Drawing.Size(1280, 820),
                 MinimumSize = new System.Drawing.Size(900, 600),
-                StartPosition = FormStartPosition.CenterScreen
+                StartPosition = FormStartPosition.Manual,
+                Bounds = screen.WorkingArea
             };
             window.Controls.Add(pane);
             window.Shown += (sender, e) => pane.InitializeProject();
@@ -97,7 +100,6 @@ namespace Lanrilor.Bcf.Navisworks
             };
             _window = window;
             _pane = pane;
-            var owner = Autodesk.Navisworks.Api.Application.Gui.MainWindow;
             if (owner != null) window.Show(owner); else window.Show();
         }
     }
