@@ -202,11 +202,11 @@ namespace Lanrilor.Bcf.Navisworks
                 bool visible = remote.body.IndexOf(_search.Text ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0 || remote.author.IndexOf(_search.Text ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
                 if (!string.IsNullOrWhiteSpace(_search.Text) && !visible) return;
                 string selected = GetSelectedTopic()?.Guid;
-                RefreshList(selected);
-                // The published topic is reselected and reloaded only if it was already selected
-                // and the remote comment is not a deletion.
-                if (string.Equals(selected, topicId, StringComparison.OrdinalIgnoreCase) && remote.deletedAt == null)
-                RefreshList(topicId, new[] { topicId });
+                // The published topic is reselected alone and reloaded only if it was already
+                // selected and the remote comment is not a deletion.
+                bool reselect = string.Equals(selected, topicId, StringComparison.OrdinalIgnoreCase) && remote.deletedAt == null;
+                RefreshList(selected, reselect ? new[] { topicId } : null);
+                if (reselect) LoadSelectedTopic();
             }));
         }
 
