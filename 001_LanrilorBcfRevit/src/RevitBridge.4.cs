@@ -645,9 +645,7 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
             .FirstOrDefault(item => !item.IsTemplate && string.Equals(item.Name, "LANRILOR BCF", StringComparison.OrdinalIgnoreCase));
         if (existing == null)
         {
-            var type = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
-                .FirstOrDefault(item => item.ViewFamily == ViewFamily.ThreeDimensional)
-                ?? throw new InvalidOperationException("Aucun type de vue 3D n'est disponible dans cette maquette.");
+            var type = ThreeDimensionalViewType(document);
             using (var transaction = new Transaction(document, "LANRILOR — Créer la vue BCF"))
             {
                 transaction.Start();

@@ -154,6 +154,11 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
         UpZ = up.Z
     };
 
+    private static ViewFamilyType ThreeDimensionalViewType(Document document) =>
+        new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+            .FirstOrDefault(item => item.ViewFamily == ViewFamily.ThreeDimensional)
+        ?? throw new InvalidOperationException("Aucun type de vue 3D n'est disponible dans cette maquette.");
+
     public void Apply(BcfViewpoint viewpoint) => Apply(null, viewpoint);
 
     /// <summary>
@@ -268,10 +273,7 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
             transaction.Start();
             if (view == null)
             {
-                var type = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
-                    .FirstOrDefault(item => item.ViewFamily == ViewFamily.ThreeDimensional)
-                    ?? throw new InvalidOperationException("Aucun type de vue 3D n'est disponible dans cette maquette.");
-                view = View3D.CreateIsometric(document, type.Id);
+                view = View3D.CreateIsometric(document, ThreeDimensionalViewType(document).Id);
                 try { view.Name = UniqueViewName(name); } catch { }
             }
             view.SetSectionBox(box);
@@ -460,7 +462,7 @@ internal static class RevitComponentIndex
                 continue;
             // Shapes this add-in created itself carry this application id and are left out, so
             // markers never resolve as referenced components.
-            if (element is DirectShape created && created.ApplicationId == "LANRILOR.BCF.Manager")
+            if (element is DirectShape created && created.ApplicationId == RevitBridge.LanrilorMarkerApplicationId)
                 continue;
             string guid = entry.ReadGuid(entry.Document, element);
             if (string.IsNullOrWhiteSpace(guid))
