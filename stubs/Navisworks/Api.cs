@@ -76,7 +76,7 @@ namespace Autodesk.Navisworks.Api
     {
         internal Document()
         {
-            Models = new DocumentModels(this);
+            Models = new DocumentModels();
             CurrentViewpoint = new DocumentCurrentViewpoint();
             CurrentSelection = new DocumentCurrentSelection();
             SavedViewpoints = new DocumentSavedViewpoints(this);

@@ -11,10 +11,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
 {
     public sealed class DocumentModels : IEnumerable<Model>
     {
-        private readonly Document _document;
         internal readonly List<Model> List = new List<Model>();
-
-        internal DocumentModels(Document document) { _document = document; }
 
         public int Count { get { return List.Count; } }
 

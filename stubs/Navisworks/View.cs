@@ -22,9 +22,6 @@ namespace Autodesk.Navisworks.Api
         public int Width { get; set; } = 1280;
         public int Height { get; set; } = 720;
 
-        /// <summary>Number of redraws asked for (the stand-in draws on GenerateImage only).</summary>
-        public int RedrawRequests { get; private set; }
-
         public string GetClippingPlanes() { return _clipping; }
 
         /// <summary>Accepts an empty string or a ClipPlaneSet JSON object; refuses anything else.</summary>
@@ -42,7 +39,8 @@ namespace Autodesk.Navisworks.Api
             return true;
         }
 
-        public void RequestDelayedRedraw(ViewRedrawRequests requests) { RedrawRequests++; }
+        /// <summary>The stand-in draws on GenerateImage only.</summary>
+        public void RequestDelayedRedraw(ViewRedrawRequests requests) { }
 
         /// <summary>Screen position (pixels, Y down) of a model point, or null behind the camera.</summary>
         public Point2D ProjectPoint(Point3D point, bool clampToView, bool includeDepth)

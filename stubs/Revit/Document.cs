@@ -38,8 +38,6 @@ namespace Autodesk.Revit.DB
         public ApplicationServices.Application Application { get; set; } = new ApplicationServices.Application();
         public BindingMap ParameterBindings { get; } = new BindingMap();
         internal Transaction OpenTransaction { get; set; }
-        /// <summary>Stand-in only: names of the committed transactions, oldest first.</summary>
-        public List<string> CommittedTransactions { get; } = new List<string>();
 
         /// <summary>Stand-in only: registers an element as if it had been loaded with the model.</summary>
         public T Add<T>(T element) where T : Element
@@ -94,11 +92,9 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document _document;
-        private readonly string _name;
         private TransactionStatus _status;
 
-        public Transaction(Document document, string name) { _document = document; _name = name; }
-        public string GetName() => _name;
+        public Transaction(Document document, string name) { _document = document; }
         public bool HasStarted() => _status == TransactionStatus.Started;
 
         public TransactionStatus Start()
@@ -112,7 +108,6 @@ namespace Autodesk.Revit.DB
         {
             if (_status != TransactionStatus.Started) throw new InvalidOperationException("La transaction n'est pas ouverte.");
             _document.OpenTransaction = null;
-            _document.CommittedTransactions.Add(_name);
             return _status = TransactionStatus.Committed;
         }
 
