@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Lanrilor.Bcf.Core;
@@ -118,7 +117,7 @@ namespace Lanrilor.Bcf.Tests.Core
                 var package = Path.Combine(ready, BcfOutboxPublisher.BcfZipFileName);
                 var manifest = File.ReadAllText(Path.Combine(ready, BcfOutboxPublisher.ManifestFileName));
                 Assert.Contains("\"glideProjectId\": \"P-42\"", manifest);
-                using (var sha = SHA256.Create()) Assert.Contains(string.Concat(sha.ComputeHash(File.ReadAllBytes(package)).Select(b => b.ToString("x2"))), manifest);
+                Assert.Contains(Portal.PortalTests.Sha(File.ReadAllBytes(package)), manifest);
                 using (var zip = ZipFile.OpenRead(package)) Assert.NotNull(zip.GetEntry(topic.Guid + "/markup.bcf"));
             });
         }

@@ -178,10 +178,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             var assets = Path.Combine(_root, "assets");
             Directory.CreateDirectory(assets);
             using (var sync = new PortalBcfSyncService(_server.BaseUrl) { Phase = "SYN" })
-            {
-                sync.Enqueue(identity, access, "session-horizon", "Synthèse Horizon", store, assets);
-                await sync.FlushAsync();
-            }
+                await Portal.PortalTests.Publish(sync, identity, access, store, assets);
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Lanrilor.Bcf.Core;
@@ -79,8 +78,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
                     // The stand-in holds no HTTPS storage: the PDF is already there under its sha256.
                     var pdf = OnePagePdf(400, 200);
                     Directory.CreateDirectory(server.PlanPdfFolder);
-                    string sha;
-                    using (var hash = SHA256.Create()) sha = string.Concat(hash.ComputeHash(pdf).Select(b => b.ToString("x2")));
+                    string sha = Portal.PortalTests.Sha(pdf);
                     File.WriteAllBytes(Path.Combine(server.PlanPdfFolder, sha + ".pdf"), pdf);
                     var path = Path.Combine(data, "PLN-TH-R1.pdf");
                     File.WriteAllBytes(path, pdf);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -43,7 +42,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
-        static string Sha(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return string.Concat(sha.ComputeHash(stream).Select(value => value.ToString("x2"))); }
+        static string Sha(string path) { return Portal.PortalTests.Sha(File.ReadAllBytes(path)); }
 
         string Nwd()
         {
@@ -94,8 +93,7 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             Assert.Equal(models.Select(model => new FileInfo(model.GlbPath).Length), fragments.Select(fragment => Convert.ToInt64(fragment["byteLength"])));
             // Each fragment is an object of its own in the portal's storage, holding that fragment's GLB.
             Assert.Equal(2, fragments.Select(fragment => fragment["objectPath"]).Distinct().Count());
-            using (var sha = SHA256.Create())
-                Assert.All(fragments, fragment => Assert.Equal(fragment["sha256"], Sha(Path.Combine(_root, "portal", "blobs", string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("object/" + fragment["objectPath"])).Select(value => value.ToString("x2")))))));
+            Assert.All(fragments, fragment => Assert.Equal(fragment["sha256"], Sha(Path.Combine(_root, "portal", "blobs", Portal.PortalTests.Sha(System.Text.Encoding.UTF8.GetBytes("object/" + fragment["objectPath"]))))));
             var listed = (await review.FetchAsync(identity, access)).modelRevisions.Single();
             Assert.Equal(Sha(nwd), listed.sha256);
             Assert.Equal(revision.viewerManifestPath, listed.viewerManifestPath);

@@ -54,12 +54,12 @@ namespace Lanrilor.Bcf.Tests.Portal
 
         string Folder(string name) { var path = Path.Combine(_temp, name); Directory.CreateDirectory(path); return path; }
 
-        static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(bytes).Select(value => value.ToString("x2"))); }
+        internal static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(bytes).Select(value => value.ToString("x2"))); }
 
         static HttpStatusCode Status(WebException exception) { return ((HttpWebResponse)exception.Response).StatusCode; }
 
         /// <summary>Publishes the store as the manager would and fails with the sync status if it did not go through.</summary>
-        async Task<PortalBcfRemoteSnapshot> Publish(PortalBcfSyncService sync, PortalIdentity identity, PortalProjectAccess access, BcfProjectStore store, string assets)
+        internal static async Task<PortalBcfRemoteSnapshot> Publish(PortalBcfSyncService sync, PortalIdentity identity, PortalProjectAccess access, BcfProjectStore store, string assets)
         {
             string failure = null;
             sync.StatusChanged += (message, success) => { if (!success) failure = message; };
