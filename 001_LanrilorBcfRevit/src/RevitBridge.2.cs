@@ -179,14 +179,7 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
             .OfClass(typeof(ViewFamilyType))
             .Cast<ViewFamilyType>()
             .FirstOrDefault(item => item.ViewFamily == ViewFamily.FloorPlan);
-        if (planType == null)
-        {
-            if (existing != null)
-            {
-                LanrilorPlanViewIndex[indexKey] = existing.Id;
-            }
-            return existing;
-        }
+        if (planType == null) return existing;
 
         using (var transaction = new Transaction(Document, "LANRILOR — Créer la vue de localisation"))
         {
@@ -205,10 +198,6 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
             catch
             {
                 if (transaction.HasStarted()) transaction.RollBack();
-                if (existing != null)
-                {
-                    LanrilorPlanViewIndex[indexKey] = existing.Id;
-                }
                 return existing;
             }
         }
