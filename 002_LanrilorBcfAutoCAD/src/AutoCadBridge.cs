@@ -49,7 +49,7 @@ internal sealed class AutoCadBridge : ILanrilorViewHost {
         // view fields.
         var layout = LayoutManager.Current.CurrentLayout ?? string.Empty;
         // The BCF camera takes the view target as its point, a fixed world Y up vector, and the
-        // larger view side as its scale; a 300 × 200 view gives a ViewToWorldScale of 300. Twist
+        // view height as its scale; a 300 × 200 view gives a ViewToWorldScale of 200. Twist
         // and center survive only in the JSON payload.
         var viewpoint = new BcfViewpoint {
             Guid = Guid.NewGuid().ToString("D"),
@@ -74,13 +74,13 @@ internal sealed class AutoCadBridge : ILanrilorViewHost {
                 ViewPointX = current.Target.X,
                 ViewPointY = current.Target.Y,
                 ViewPointZ = current.Target.Z,
-                DirectionX = current.ViewDirection.X,
-                DirectionY = current.ViewDirection.Y,
-                DirectionZ = current.ViewDirection.Z,
+                DirectionX = -current.ViewDirection.X,
+                DirectionY = -current.ViewDirection.Y,
+                DirectionZ = -current.ViewDirection.Z,
                 UpX = 0,
                 UpY = 1,
                 UpZ = 0,
-                ViewToWorldScale = Math.Max(current.Width, current.Height)
+                ViewToWorldScale = current.Height
             }
         };
         // Reusing the viewpoint GUID gives each capture its own file name. SnapshotFile is set
@@ -207,7 +207,7 @@ internal sealed class AutoCadBridge : ILanrilorViewHost {
         view.CenterPoint = Point2d.Origin;
         view.Target = new Point3d(camera.ViewPointX, camera.ViewPointY, camera.ViewPointZ);
         // The length check above guarantees GetNormal receives a vector that is not zero.
-        view.ViewDirection = new Vector3d(camera.DirectionX, camera.DirectionY, camera.DirectionZ).GetNormal();
+        view.ViewDirection = new Vector3d(camera.DirectionX, camera.DirectionY, camera.DirectionZ).GetNormal().Negate();
         view.Height = camera.ViewToWorldScale;
         view.Width = Math.Max(camera.ViewToWorldScale * aspect, 0.001);
         view.ViewTwist = 0;

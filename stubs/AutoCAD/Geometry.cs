@@ -46,4 +46,6 @@ public readonly struct Vector3d {
         if (length == 0) throw new InvalidOperationException("Un vecteur nul n'a pas de direction.");
         return new Vector3d(X / length, Y / length, Z / length);
     }
+
+    public Vector3d Negate() => new(-X, -Y, -Z);
 }

@@ -26,6 +26,9 @@ public sealed class AutoCadBridgeTests : IDisposable {
         var capture = _bridge.CaptureCurrent(new ProjectRepository(_root));
         Assert.True(new FileInfo(capture.SnapshotPath).Length > 0);
         Assert.Equal(capture.Viewpoint.Guid + ".png", capture.Viewpoint.SnapshotFile);
+        // The plan view looks down, and the BCF scale is the view height.
+        var camera = capture.Viewpoint.Camera;
+        Assert.Equal(new double[] { 0, 0, -1, 125 }, new[] { camera.DirectionX, camera.DirectionY, camera.DirectionZ, camera.ViewToWorldScale });
 
         SetView(0, 0, 10, 10, 0);
         _bridge.Apply(capture.Viewpoint);
@@ -39,7 +42,7 @@ public sealed class AutoCadBridgeTests : IDisposable {
         // Centre at the origin, height from the scale, width from the 2:1 window, twist reset.
         Assert.Equal(new double[] { 0, 0, 100, 50, 0 }, View());
         using var view = _document.Editor.GetCurrentView();
-        Assert.Equal(new double[] { 5, 6, 0, 0, -1 }, new[] { view.Target.X, view.Target.Y, view.ViewDirection.X, view.ViewDirection.Y, view.ViewDirection.Z });
+        Assert.Equal(new double[] { 5, 6, 0, 0, 1 }, new[] { view.Target.X, view.Target.Y, view.ViewDirection.X, view.ViewDirection.Y, view.ViewDirection.Z });
     }
 
     [Fact]
