@@ -217,17 +217,25 @@ namespace Lanrilor.Bcf.Core
                     if (legacyStore != null && BindingsMatch(legacyStore.GlideProjectId, normalized.MetronomeProjectId))
                     {
                         // The copy is created with PhaseReady false, so if copying assets or
-                        // replacing the store throws, the folder stays hidden from listing and
-                        // OpenSessionCore refuses it.
+                        // replacing the store throws, the folder stays hidden from listing until
+                        // it is deleted below.
                         workspace = StartNewSessionCore(normalized, "Registre BCF — " + phase, true, phase);
-                        // The assets are copied from the chosen session folder, or from
-                        // DocumentRoot when no session was chosen. The source folder and store are
-                        // never modified, because the copy lives in a fresh folder.
-                        CopyPhaseAssets(Path.Combine(legacy?.StorageRoot ?? DocumentRoot, "snapshots"), workspace.Repository.AssetsPath);
-                        legacyStore.Phase = phase;
-                        // ReplaceStore goes through PersistWorkspaceCore, which accepts it because
-                        // the manifest's phase and the store's Phase now agree.
-                        workspace.ReplaceStore(legacyStore);
+                        try
+                        {
+                            // The assets are copied from the chosen session folder, or from
+                            // DocumentRoot when no session was chosen. The source folder and store are
+                            // never modified, because the copy lives in a fresh folder.
+                            CopyPhaseAssets(Path.Combine(legacy?.StorageRoot ?? DocumentRoot, "snapshots"), workspace.Repository.AssetsPath);
+                            legacyStore.Phase = phase;
+                            // ReplaceStore goes through PersistWorkspaceCore, which accepts it because
+                            // the manifest's phase and the store's Phase now agree.
+                            workspace.ReplaceStore(legacyStore);
+                        }
+                        catch
+                        {
+                            TryDeleteNewSession(workspace.Info.StorageRoot);
+                            throw;
+                        }
                     }
                     else
                         workspace = StartNewSessionCore(normalized, "Registre BCF — " + phase, true, phase);

@@ -42,6 +42,13 @@ namespace Lanrilor.Bcf.Tests.Core
             Assert.Equal("TB", reopened.Store.ProjectCode);
             Assert.Equal("Fuite", Assert.Single(reopened.Store.Topics).Title);
             Assert.Throws<InvalidOperationException>(() => reopened.ReplaceStore(new BcfProjectStore { GlideProjectId = "P-43" }));
+
+            // A phase copy of this register that fails on a link leaves no hidden copy behind.
+            Directory.CreateDirectory(reopened.Repository.AssetsPath);
+            System.Diagnostics.Process.Start("ln", "-s ../project.xml \"" + Path.Combine(reopened.Repository.AssetsPath, "lien") + "\"").WaitForExit();
+            var files = Directory.GetFiles(root, "*", SearchOption.AllDirectories);
+            Assert.Throws<IOException>(() => service.OpenSharedRegisterForPhase(new BcfSessionProject("P-42", "Tour B"), "SYN"));
+            Assert.Equal(files, Directory.GetFiles(root, "*", SearchOption.AllDirectories));
         }
 
         [Fact]
