@@ -71,8 +71,8 @@ namespace Lanrilor.Bcf.Core
         /// </summary>
         readonly Dictionary<string, BcfViewStatePayload> _viewStateCache = new Dictionary<string, BcfViewStatePayload>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Counter fed to Interlocked.Increment when a revision is computed; the clock usually
-        /// dominates the result (see Enqueue).
+        /// Last revision handed out by NextRevision; each new revision is the larger of the clock
+        /// and this value plus one, so no two requests share a revision (see Enqueue).
         /// </summary>
         long _lastRevision;
         /// <summary>
@@ -831,10 +831,10 @@ namespace Lanrilor.Bcf.Core
             // Besides the edit right, the "company_contributor" role is excluded from
             // whole-session publication, and a refusal here is silent.
             if (identity == null || access == null || store == null || !access.CanEditTopics || string.Equals(access.Role, "company_contributor", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(identity.Token)) return;
-            // The revision is the larger of the current Unix time in milliseconds and the
-            // incremented counter. For example, with the clock at 900 000 ms and the counter going
-            // from 4 to 5, the revision is 900 000.
-            var revision = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Interlocked.Increment(ref _lastRevision));
+            // The revision is the larger of the current Unix time in milliseconds and the last
+            // revision plus one. For example, with the clock at 900 000 ms and the last revision
+            // at 4, the revision is 900 000.
+            var revision = NextRevision();
             var assets = new Dictionary<string, PendingAsset>(StringComparer.OrdinalIgnoreCase);
             // The payload is built on the calling thread, and assets collects every snapshot and
             // view-state file it references so they can be uploaded later.
@@ -854,7 +854,7 @@ namespace Lanrilor.Bcf.Core
         public void EnqueueFromStoreFile(PortalIdentity identity, PortalProjectAccess access, BcfSessionInfo session, string storePath, string assetsPath)
         {
             if (identity == null || access == null || session == null || !access.CanEditTopics || string.Equals(access.Role, "company_contributor", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(identity.Token) || string.IsNullOrWhiteSpace(storePath)) return;
-            var revision = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Interlocked.Increment(ref _lastRevision));
+            var revision = NextRevision();
             // The revision is recorded and _preparing raised before the task starts, so IsBusy and
             // FlushAsync see the work at once and the preparation can later tell whether it has
             // been overtaken.
@@ -866,6 +866,16 @@ namespace Lanrilor.Bcf.Core
             // chaque préparation porte donc sa révision et reste bornée par la phase snapshottée
             // tant que _preparing maintient l'arrêt du service.
             Task.Run(() => PreparePublicationFromStoreFile(identity, access, session, storePath, assetsPath, revision));
+        }
+
+        long NextRevision()
+        {
+            while (true)
+            {
+                var last = Interlocked.Read(ref _lastRevision);
+                var next = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), last + 1);
+                if (Interlocked.CompareExchange(ref _lastRevision, next, last) == last) return next;
+            }
         }
 
         void PreparePublicationFromStoreFile(PortalIdentity identity, PortalProjectAccess access, BcfSessionInfo session, string storePath, string assetsPath, long revision)
@@ -1127,7 +1137,8 @@ namespace Lanrilor.Bcf.Core
         /// <summary>
         /// Used by FlushAsync after a failure, with the same rule as OnTimer: the failed
         /// publication is re-queued with backoff only if no newer one took the slot, otherwise the
-        /// timer fires in 500 ms for the newer one. It creates the timer if none exists yet.
+        /// timer fires in 500 ms for the newer one. It only re-arms an existing timer, so nothing
+        /// is scheduled once Dispose has dropped it.
         /// </summary>
         void ScheduleRetry(PendingPublication failed)
         {
@@ -1139,7 +1150,7 @@ namespace Lanrilor.Bcf.Core
                     failed.Attempts++; _pending = failed;
                     delayMs = RetryDelay(failed.Attempts);
                 }
-                if (_timer == null) _timer = new Timer(OnTimer, null, delayMs, Timeout.Infinite); else _timer.Change(delayMs, Timeout.Infinite);
+                _timer?.Change(delayMs, Timeout.Infinite);
             }
         }
 
