@@ -49,7 +49,8 @@ namespace Lanrilor.Bcf.Core
         public async Task<PortalModelReviewSnapshot> FetchAsync(PortalIdentity identity, PortalProjectAccess access)
         {
             EnsureAccess(identity, access);
-            using (var response = (HttpWebResponse)await CreateRequest(identity, access, "GET").GetResponseAsync().ConfigureAwait(false))
+            var request = CreateRequest(identity, access, "GET");
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var envelope = Json.Deserialize<PortalModelReviewEnvelope>(await reader.ReadToEndAsync().ConfigureAwait(false));
@@ -85,9 +86,9 @@ namespace Lanrilor.Bcf.Core
             // InvalidOperationException for a reply without ok passes through unchanged.
             try
             {
-                using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                     await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
-                using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
                 {
                     var result = Json.Deserialize<PortalModelReviewPublishResult>(await reader.ReadToEndAsync().ConfigureAwait(false));
