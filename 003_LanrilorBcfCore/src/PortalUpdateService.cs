@@ -59,9 +59,9 @@ namespace Lanrilor.Bcf.Core
             // Loopback requests skip the system proxy, so a portal on the local machine is reached
             // directly.
             if (manifestUri.IsLoopback) request.Proxy = null;
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
-                return ParseManifest(await reader.ReadToEndAsync().ConfigureAwait(false), currentVersion, _portal);
+                return ParseManifest(await reader.ReadToEndAsync().WithTimeout(request).ConfigureAwait(false), currentVersion, _portal);
         }
 
         public async Task<string> DownloadAsync(PortalUpdateInfo update, Action<int> progress = null)
@@ -103,7 +103,7 @@ namespace Lanrilor.Bcf.Core
                 request.Timeout = 30000;
                 request.ReadWriteTimeout = 30000;
                 if (uri.IsLoopback) request.Proxy = null;
-                using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 {
                     // A missing Content-Length (reported as -1) or zero is rejected. This also
                     // guarantees a nonzero divisor in the progress calculation.
@@ -114,7 +114,7 @@ namespace Lanrilor.Bcf.Core
                         var buffer = new byte[64 * 1024];
                         long total = 0;
                         int read;
-                        while ((read = await input.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+                        while ((read = await input.ReadAsync(buffer, 0, buffer.Length).WithTimeout(request).ConfigureAwait(false)) > 0)
                         {
                             total += read;
                             // The running total is checked too, in case the server sends more than
@@ -258,7 +258,7 @@ namespace Lanrilor.Bcf.Core
                 + "    Remove-Item -LiteralPath $staging -Recurse -Force\n"
                 + "    Write-UpdateLog 'Mise à jour installée avec succès.'\n"
                 + "    if ($RelaunchExecutable -and (Test-Path -LiteralPath $RelaunchExecutable)) {\n"
-                + "        if ($DocumentPath -and (Test-Path -LiteralPath $DocumentPath)) { Start-Process -FilePath $RelaunchExecutable -ArgumentList @($DocumentPath) }\n"
+                + "        if ($DocumentPath -and (Test-Path -LiteralPath $DocumentPath)) { Start-Process -FilePath $RelaunchExecutable -ArgumentList @('\"' + $DocumentPath + '\"') }\n"
                 + "        else { Start-Process -FilePath $RelaunchExecutable }\n"
                 + "    }\n"
                 + "}\n"
