@@ -152,7 +152,15 @@ namespace Lanrilor.Bcf.Desktop
                     // LocalFile is recorded and the store saved only after that call returns, so a
                     // throw leaves LocalFile unset.
                     File.WriteAllBytes(path, bytes);
-                    BcfCommentFiles.ReadValidated(path);
+                    try
+                    {
+                        BcfCommentFiles.ReadValidated(path);
+                    }
+                    catch
+                    {
+                        File.Delete(path);
+                        throw;
+                    }
                     file.LocalFile = name;
                     SaveLocalStore();
                 }
