@@ -400,7 +400,10 @@ namespace Lanrilor.Bcf.Desktop
             lock (_initializationGate)
             {
                 if (_initialized) return Task.CompletedTask;
-                return _initializationTask ?? (_initializationTask = InitializeCoreAsync());
+                if (_initializationTask != null) return _initializationTask;
+                Task task = InitializeCoreAsync();
+                if (!task.IsCompleted) _initializationTask = task;
+                return task;
             }
         }
 
