@@ -143,7 +143,7 @@ namespace Lanrilor.Bcf.Desktop
             // A false result from Set means the click changes nothing, so the summary and
             // listeners are left alone.
             if (!_selection.Set(value, selected)) return;
-            ReconcileOptions(); UpdateSummary();
+            ReconcileOptions(); RebuildList(); UpdateSummary();
             if (SelectionChanged != null) SelectionChanged(this, EventArgs.Empty);
         }
 
