@@ -18,6 +18,8 @@ namespace Lanrilor.Bcf.Navisworks
 {
     internal sealed partial class BcfPane : UserControl
     {
+        private static readonly Font GridCellEmphasisFont = new Font("Segoe UI Semibold", 8f);
+
         /// <summary>
         /// Adds one text column bound to the BcfTopic property of the same name. The property name
         /// is also the column's Name and Tag, so other code can find the column or its sort key.
@@ -153,7 +155,7 @@ namespace Lanrilor.Bcf.Navisworks
                         : string.Equals(value, "InProgress", StringComparison.OrdinalIgnoreCase)
                             ? Color.FromArgb(159, 91, 0)
                             : LanrilorInkSoft;
-                    e.CellStyle.Font = new Font("Segoe UI Semibold", 8f);
+                    e.CellStyle.Font = GridCellEmphasisFont;
                 }
             }
             else if (property == "Priority")
@@ -167,7 +169,7 @@ namespace Lanrilor.Bcf.Navisworks
                         || string.Equals(value, "High", StringComparison.OrdinalIgnoreCase)))
                 {
                     e.CellStyle.ForeColor = Color.FromArgb(177, 46, 46);
-                    e.CellStyle.Font = new Font("Segoe UI Semibold", 8f);
+                    e.CellStyle.Font = GridCellEmphasisFont;
                 }
             }
             else if (property == "ModifiedDate" && topic != null)
@@ -184,7 +186,7 @@ namespace Lanrilor.Bcf.Navisworks
                 if (!_grid.Rows[e.RowIndex].Selected)
                 {
                     e.CellStyle.ForeColor = updated ? LanrilorOrange : LanrilorMuted;
-                    e.CellStyle.Font = new Font("Segoe UI Semibold", 8f);
+                    e.CellStyle.Font = GridCellEmphasisFont;
                 }
             }
         }
