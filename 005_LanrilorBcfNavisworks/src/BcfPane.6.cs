@@ -51,7 +51,7 @@ namespace Lanrilor.Bcf.Navisworks
             }
             // Remote topics are handled in number order, so topics that get NextIndex are numbered
             // in that order.
-            foreach (var remoteTopic in remote.topics.OrderBy(topic => topic.number))
+            foreach (var remoteTopic in remote.topics.OrderBy(topic => topic == null ? 0 : topic.number))
             {
                 if (remoteTopic == null || string.IsNullOrWhiteSpace(remoteTopic.id)) continue;
                 var local = _store.Topics.FirstOrDefault(topic => string.Equals(topic.Guid, remoteTopic.id, StringComparison.OrdinalIgnoreCase));
@@ -551,10 +551,18 @@ namespace Lanrilor.Bcf.Navisworks
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                     var request = WebRequest.Create(remote);
                     request.Timeout = 30000;
-                    using (var response = request.GetResponse())
-                    using (var stream = response.GetResponseStream())
-                    using (var target = File.Create(local))
-                        stream.CopyTo(target);
+                    try
+                    {
+                        using (var response = request.GetResponse())
+                        using (var stream = response.GetResponseStream())
+                        using (var target = File.Create(local))
+                            stream.CopyTo(target);
+                    }
+                    catch
+                    {
+                        File.Delete(local);
+                        throw;
+                    }
                 }
                 if (File.Exists(local) && new FileInfo(local).Length > 0)
                     _store.ProjectImageUrl = local;
