@@ -507,6 +507,8 @@ namespace Lanrilor.Bcf.Navisworks
         /// </summary>
         private void ImportBcf(object sender, EventArgs e)
         {
+            if (!EnsureTopicEditingAllowed()) return;
+
             try
             {
                 EnsureReady();
