@@ -295,6 +295,11 @@ namespace Lanrilor.Bcf.Navisworks
                     string prompt = Microsoft.VisualBasic.Interaction.InputBox(
                         "Expliquez ce que montre cette vue. La capture sera rattachée à ce commentaire.",
                         "LANRILOR — Ajouter une vue", "Vue ajoutée depuis Navisworks.");
+                    if (string.IsNullOrWhiteSpace(prompt))
+                    {
+                        if (File.Exists(result.SnapshotPath)) File.Delete(result.SnapshotPath);
+                        return;
+                    }
                     _portalSync.EnqueueViewContribution(
                         _portalIdentity, access, topic.Guid, result.Viewpoint,
                         result.SnapshotPath, prompt, _repository.AssetsPath);
@@ -545,18 +550,21 @@ namespace Lanrilor.Bcf.Navisworks
             try
             {
                 SetStatus("Archivage administratif dans le registre central…");
+                var store = _store;
+                var workspace = _workspace;
+                var repository = _repository;
                 // The topics are removed locally only after the portal call completes. If the call
                 // throws, they stay in the store and an error is shown.
                 await _portalSync.DeleteTopicsAsync(_portalIdentity, access, selected.Select(topic => topic.Guid));
                 foreach (BcfTopic topic in selected)
                 {
-                    _store.Topics.Remove(topic);
+                    store.Topics.Remove(topic);
                 }
                 // Clears the editing Guid, because the topic being edited may be one of those just
                 // removed.
-                _editingTopicGuid = string.Empty;
-                if (_workspace != null) _workspace.Save();
-                else _repository.Save(_store);
+                if (ReferenceEquals(store, _store)) _editingTopicGuid = string.Empty;
+                if (workspace != null) workspace.Save();
+                else repository.Save(store);
                 RefreshList(null, null);
                 SetStatus(selected.Count + " sujet(s) retiré(s) du registre — copie historique conservée.");
             }
