@@ -1197,7 +1197,9 @@ namespace Lanrilor.Bcf.Navisworks
             {
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 var payload = serializer.Deserialize<ClipPlaneSetPayload>(json);
-                if (payload?.Planes == null)
+                var rawSet = serializer.DeserializeObject(json) as IDictionary<string, object>;
+                if (payload?.Planes == null ||
+                    (rawSet != null && rawSet.TryGetValue("Enabled", out var setEnabled) && setEnabled is bool setFlag && !setFlag))
                 {
                     return new List<BcfClippingPlane>();
                 }

@@ -77,6 +77,10 @@ namespace Lanrilor.Bcf.Tests.Navisworks
             _bridge.Apply(viewpoint);
             Assert.Equal(-20000, _document.CurrentViewpoint.Value.Position.Y, 3);
             Assert.Equal(8000, _document.CurrentViewpoint.Value.Position.Z, 3);
+
+            // Sectioning switched off keeps its planes in the host's string, but cuts nothing.
+            Assert.True(_document.ActiveView.TrySetClippingPlanes(section.Replace("\"Enabled\":true,\"Planes\"", "\"Enabled\":false,\"Planes\"")));
+            Assert.Empty(_bridge.CaptureCurrent(repository).Viewpoint.ClippingPlanes);
         }
 
         [Fact]
