@@ -94,7 +94,7 @@ namespace Lanrilor.Bcf.Navisworks {
   /// origin, the projection's Y axis points up, so it is flipped against the view height to match
   /// top-down form coordinates. A null projection throws.
   /// </summary>
-  PointF Project(double x,double y){double toM=UnitConversion.ScaleFactor(Units.Meters,_document.Units);var center=_view.ProjectPoint(new Point3D(x*toM,y*toM,_mz*toM),false,false);var up=_view.ProjectPoint(new Point3D(_mx*toM,(_my+1)*toM,_mz*toM),false,false);var origin=_view.ProjectPoint(new Point3D(_mx*toM,_my*toM,_mz*toM),false,false);if(center==null||up==null||origin==null)throw new InvalidOperationException("Projection maquette indisponible.");return new PointF(center.X,(float)(up.Y>origin.Y?_view.Height-center.Y:center.Y));}
+  PointF Project(double x,double y){double toM=UnitConversion.ScaleFactor(Units.Meters,_document.Units);var center=_view.ProjectPoint(new Point3D(x*toM,y*toM,_mz*toM),false,false);var up=_view.ProjectPoint(new Point3D(_mx*toM,(_my+1)*toM,_mz*toM),false,false);var origin=_view.ProjectPoint(new Point3D(_mx*toM,_my*toM,_mz*toM),false,false);if(center==null||up==null||origin==null)throw new InvalidOperationException("Projection maquette indisponible.");return new PointF((float)center.X,(float)(up.Y>origin.Y?_view.Height-center.Y:center.Y));}
   void Watch(){if(_disposed)return;if(Autodesk.Navisworks.Api.Application.ActiveDocument!=_document||_document.IsClear){Dispose();return;}
    // Any camera change or resize invalidates the projection used for saving; nothing here turns
    // saving back on.

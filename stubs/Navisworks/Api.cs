@@ -315,9 +315,9 @@ namespace Autodesk.Navisworks.Api
 
     public sealed class Point2D
     {
-        public Point2D(float x, float y) { X = x; Y = y; }
-        public float X { get; }
-        public float Y { get; }
+        public Point2D(double x, double y) { X = x; Y = y; }
+        public double X { get; }
+        public double Y { get; }
     }
 
     public enum Cursor { Default, Target, Hand }

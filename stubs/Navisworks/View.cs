@@ -46,7 +46,7 @@ namespace Autodesk.Navisworks.Api
         public Point2D ProjectPoint(Point3D point, bool clampToView, bool includeDepth)
         {
             var p = Camera.ToScreen(_document.CurrentViewpoint.Value, Width, Height, new[] { point.X, point.Y, point.Z });
-            return p == null ? null : new Point2D((float)p[0], (float)p[1]);
+            return p == null ? null : new Point2D(p[0], p[1]);
         }
 
         /// <summary>The nearest visible item box under the pixel, with the hit point.</summary>
