@@ -107,8 +107,8 @@ namespace Lanrilor.Bcf.Core
             if (token != null) request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
             var bytes = Encoding.UTF8.GetBytes(Json.Serialize(body));
             request.ContentLength = bytes.Length;
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var session = Json.Deserialize<SessionEnvelope>(await reader.ReadToEndAsync().ConfigureAwait(false));

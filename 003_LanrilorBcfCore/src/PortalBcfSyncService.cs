@@ -224,9 +224,9 @@ namespace Lanrilor.Bcf.Core
             // The declared length is the UTF-8 byte count, so accented text is sent with its real
             // size rather than its character count.
             var request = CreateAuthorizedRequest(identity, access, suffix, method, "application/json; charset=utf-8", bytes.Length);
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                 await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var body = await reader.ReadToEndAsync().ConfigureAwait(false);
@@ -252,9 +252,9 @@ namespace Lanrilor.Bcf.Core
             // string, all escaped.
             var suffix = "/bcf-attachments/" + Uri.EscapeDataString(attachment.AssetId) + "?topicId=" + Uri.EscapeDataString(topicId) + "&fileName=" + Uri.EscapeDataString(attachment.FileName);
             var request = CreateAuthorizedRequest(identity, access, suffix, "PUT", contentType, bytes.Length);
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                 await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var body = await reader.ReadToEndAsync().ConfigureAwait(false);
@@ -539,8 +539,8 @@ namespace Lanrilor.Bcf.Core
             var request = CreateAuthorizedRequest(identity, access, "/bcf/views", "POST", "application/json; charset=utf-8", json.Length);
             var bytes = Encoding.UTF8.GetBytes(json);
             request.ContentLength = bytes.Length;
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var confirmation = await reader.ReadToEndAsync().ConfigureAwait(false);
@@ -561,8 +561,8 @@ namespace Lanrilor.Bcf.Core
             var json = Json.Serialize(new { topicId = (topicId ?? string.Empty).Trim() });
             var bytes = Encoding.UTF8.GetBytes(json);
             var request = CreateAuthorizedRequest(identity, access, "/bcf/resolution", "POST", "application/json; charset=utf-8", bytes.Length);
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
         }
 
@@ -579,8 +579,8 @@ namespace Lanrilor.Bcf.Core
             using (var hash = SHA256.Create()) assetId = "asset-" + string.Concat(hash.ComputeHash(bytes).Select(value => value.ToString("x2")));
             var suffix = "/bcf-assets/" + Uri.EscapeDataString(assetId) + "?topicId=" + Uri.EscapeDataString(topicId);
             var request = CreateAuthorizedRequest(identity, access, suffix, "PUT", "image/png", bytes.Length);
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
             return assetId;
         }
@@ -594,8 +594,8 @@ namespace Lanrilor.Bcf.Core
             var bytes = CompressViewState(viewpoint); if (bytes.Length == 0) return string.Empty;
             string assetId; using (var hash = SHA256.Create()) assetId = "asset-" + string.Concat(hash.ComputeHash(bytes).Select(value => value.ToString("x2")));
             var request = CreateAuthorizedRequest(identity, access, "/bcf-assets/" + Uri.EscapeDataString(assetId) + "?topicId=" + Uri.EscapeDataString(topicId), "PUT", "application/gzip", bytes.Length);
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false)) using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false)) using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
             return assetId;
         }
 
@@ -627,8 +627,8 @@ namespace Lanrilor.Bcf.Core
             request.Headers[HttpRequestHeader.Authorization] = "Bearer " + identity.Token;
             request.Headers["X-Lanrilor-BCF-Phase"] = Phase; request.Timeout = 15000; request.ReadWriteTimeout = 15000;
             var bytes = Encoding.UTF8.GetBytes(json); request.ContentLength = bytes.Length;
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
         }
 
@@ -1087,8 +1087,8 @@ namespace Lanrilor.Bcf.Core
                 request.Headers["X-Lanrilor-BCF-Phase"] = pending.Phase;
                 request.Timeout = 15000; request.ReadWriteTimeout = 15000;
                 var bytes = Encoding.UTF8.GetBytes(pending.Json); request.ContentLength = bytes.Length;
-                using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-                using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+                using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
                 Raise("Session synchronisée avec le portail HELIOS — " + uploaded + " nouvelle(s) ressource(s) envoyée(s), " + skipped + " déjà présente(s).", true);
                 return true;
@@ -1111,7 +1111,7 @@ namespace Lanrilor.Bcf.Core
             request.Headers[HttpRequestHeader.Authorization] = "Bearer " + pending.Token;
             request.Headers["X-Lanrilor-BCF-Phase"] = pending.Phase;
             request.Timeout = 15000; request.ReadWriteTimeout = 15000;
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var body = await reader.ReadToEndAsync().ConfigureAwait(false);
@@ -1205,8 +1205,8 @@ namespace Lanrilor.Bcf.Core
             request.Headers[HttpRequestHeader.Authorization] = "Bearer " + pending.Token;
             request.Headers["X-Lanrilor-BCF-Phase"] = pending.Phase;
             request.Timeout = 30000; request.ReadWriteTimeout = 30000; request.ContentLength = asset.Bytes.Length;
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false)) await stream.WriteAsync(asset.Bytes, 0, asset.Bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false)) await stream.WriteAsync(asset.Bytes, 0, asset.Bytes.Length).ConfigureAwait(false);
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8)) await reader.ReadToEndAsync().ConfigureAwait(false);
         }
 

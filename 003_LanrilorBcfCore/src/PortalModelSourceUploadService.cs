@@ -74,7 +74,7 @@ namespace Lanrilor.Bcf.Core
             EnsureAccess(identity,access);
             var request=(HttpWebRequest)WebRequest.Create(_portalUrl+"/api/plugin/v1/projects/"+Uri.EscapeDataString(access.Id)+"/model-revisions/derivative");
             request.Headers[HttpRequestHeader.Authorization]="Bearer "+identity.Token; request.Timeout=30000;
-            using(var response=await request.GetResponseAsync().ConfigureAwait(false)) using(var reader=new StreamReader(response.GetResponseStream()))
+            using(var response=await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false)) using(var reader=new StreamReader(response.GetResponseStream()))
             {
                 var envelope=Json.Deserialize<IfcTargetEnvelope>(await reader.ReadToEndAsync().ConfigureAwait(false));
                 // An empty body or a reply without a target means there is nothing to replace, so
@@ -330,9 +330,9 @@ namespace Lanrilor.Bcf.Core
             // characters take more than one byte.
             request.ContentLength=payload.Length;
             try{
-                using(var stream=await request.GetRequestStreamAsync().ConfigureAwait(false))
+                using(var stream=await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                     await stream.WriteAsync(payload,0,payload.Length).ConfigureAwait(false);
-                using(var response=(HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 using(var reader=new StreamReader(response.GetResponseStream()??Stream.Null,Encoding.UTF8))
                     return Json.Deserialize<T>(await reader.ReadToEndAsync().ConfigureAwait(false));
             }catch(WebException ex){
@@ -359,9 +359,9 @@ namespace Lanrilor.Bcf.Core
             var payload=Encoding.UTF8.GetBytes(Json.Serialize(derivative));
             request.ContentLength=payload.Length;
             try{
-                using(var stream=await request.GetRequestStreamAsync().ConfigureAwait(false))
+                using(var stream=await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                     await stream.WriteAsync(payload,0,payload.Length).ConfigureAwait(false);
-                using(var response=(HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 using(var reader=new StreamReader(response.GetResponseStream()??Stream.Null,Encoding.UTF8))
                     return Json.Deserialize<T>(await reader.ReadToEndAsync().ConfigureAwait(false));
             }catch(WebException ex){
@@ -522,9 +522,9 @@ namespace Lanrilor.Bcf.Core
             request.AllowWriteStreamBuffering=false;request.KeepAlive=true;
             request.Timeout=300000;request.ReadWriteTimeout=300000;
             try{
-                using(var stream=await request.GetRequestStreamAsync().ConfigureAwait(false))
+                using(var stream=await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                     await stream.WriteAsync(bytes,0,count).ConfigureAwait(false);
-                using(var response=(HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 {
                     var etag=response.Headers[HttpResponseHeader.ETag];
                     // The ETag header is the proof that the part was stored, and the multipart
@@ -571,7 +571,7 @@ namespace Lanrilor.Bcf.Core
                 if(progress!=null)progress(0,file.Length);
                 using(var input=new FileStream(filePath,FileMode.Open,FileAccess.Read,
                     FileShare.ReadWrite,RequiredChunkSize,FileOptions.Asynchronous|FileOptions.SequentialScan))
-                using(var output=await request.GetRequestStreamAsync().ConfigureAwait(false))
+                using(var output=await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                 {
                     int read;
                     while((read=await input.ReadAsync(buffer,0,buffer.Length).ConfigureAwait(false))>0)
@@ -581,7 +581,7 @@ namespace Lanrilor.Bcf.Core
                         if(progress!=null)progress(sent,file.Length);
                     }
                 }
-                using(var response=(HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                     if((int)response.StatusCode<200||(int)response.StatusCode>=300)
                         throw new InvalidOperationException("Le stockage n'a pas confirmé la réception de la maquette.");
             }catch(WebException ex){throw StorageError(ex,"Impossible de transférer la maquette vers le stockage sécurisé.");}
@@ -610,7 +610,7 @@ namespace Lanrilor.Bcf.Core
                 Metadata("contentType","application/octet-stream")+","+
                 Metadata("cacheControl","3600");
             try{
-                using(var response=(HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
                 {
                     var location=response.Headers[HttpResponseHeader.Location];
                     if(string.IsNullOrWhiteSpace(location))
@@ -674,9 +674,9 @@ namespace Lanrilor.Bcf.Core
             request.ReadWriteTimeout=120000;
             request.Headers["Tus-Resumable"]=TusVersion;
             request.Headers["Upload-Offset"]=offset.ToString(CultureInfo.InvariantCulture);
-            using(var output=await request.GetRequestStreamAsync().ConfigureAwait(false))
+            using(var output=await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                 await output.WriteAsync(bytes,0,count).ConfigureAwait(false);
-            using(var response=(HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             {
                 long parsed;
                 // NumberStyles.None accepts plain digits only, so a signed or spaced value falls
@@ -700,7 +700,7 @@ namespace Lanrilor.Bcf.Core
                 request.Method="HEAD";
                 request.Timeout=15000;
                 request.Headers["Tus-Resumable"]=TusVersion;
-                using(var response=(HttpWebResponse)await request.GetResponseAsync()
+                using(var response=(HttpWebResponse)await request.GetResponseAsync().WithTimeout(request)
                     .ConfigureAwait(false))
                 {
                     long parsed;

@@ -41,7 +41,7 @@ namespace Lanrilor.Bcf.Core
                 return null;
             var request = Create(access, identity.Token, "GET");
             request.Headers["X-Lanrilor-BCF-Phase"] = BcfPhases.Require(phase);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var envelope = Json.Deserialize<PortalReportEnvelope>(await reader.ReadToEndAsync().ConfigureAwait(false));
@@ -87,9 +87,9 @@ namespace Lanrilor.Bcf.Core
             request.ContentType = "application/json; charset=utf-8";
             var bytes = Encoding.UTF8.GetBytes(Json.Serialize(report));
             request.ContentLength = bytes.Length;
-            using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+            using (var stream = await request.GetRequestStreamAsync().WithTimeout(request).ConfigureAwait(false))
                 await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-            using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+            using (var response = (HttpWebResponse)await request.GetResponseAsync().WithTimeout(request).ConfigureAwait(false))
             using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
             {
                 var envelope = Json.Deserialize<PortalReportEnvelope>(await reader.ReadToEndAsync().ConfigureAwait(false));
