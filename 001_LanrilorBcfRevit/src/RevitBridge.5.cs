@@ -269,12 +269,12 @@ namespace Lanrilor.Bcf.Revit
                 var nativeTargetDistance = NativeTargetDistanceInFeet(nativeCameraJson);
                 // Orthographic case: ViewToWorldScale in metres becomes the visible height in
                 // feet. For example, 3.048 m gives 10 ft.
-                var visibleHeight = camera.ViewToWorldScale / 0.3048d;
+                var visibleHeight = camera.ViewToWorldScale / FeetToMeters;
                 if (!camera.IsOrthographic)
                 {
                     // Perspective without a stored target distance assumes a target 10 m away,
                     // which is about 32.81 ft.
-                    if (nativeTargetDistance <= 0d) nativeTargetDistance = 10d / 0.3048d;
+                    if (nativeTargetDistance <= 0d) nativeTargetDistance = 10d / FeetToMeters;
                     if (!IsFinite(camera.FieldOfViewDegrees) ||
                         camera.FieldOfViewDegrees <= 0.01d || camera.FieldOfViewDegrees >= 179d)
                     {

@@ -104,7 +104,7 @@ namespace Lanrilor.Bcf.Navisworks
                 // the same form and without regard to case.
                 IList<SavedViewpointInfo> savedViewpoints = _navisworks.GetSavedViewpoints();
 
-                // N-08 : une vue déjà convertie en sujet BCF est exclue de la proposition.
+                // Une vue déjà convertie en sujet BCF est exclue de la proposition.
                 HashSet<string> usedSources = new HashSet<string>(
                     (_store.Topics ?? new List<BcfTopic>())
                         .Where(topic => string.Equals(topic.SourceKind, "SavedViewpoint", StringComparison.OrdinalIgnoreCase))
@@ -150,7 +150,7 @@ namespace Lanrilor.Bcf.Navisworks
                         if (confirmBulk != DialogResult.Yes) return;
                     }
 
-                    // N-F2-04 : la vue initiale est restaurée une fois les captures terminées.
+                    // La vue initiale est restaurée une fois les captures terminées.
                     using (var initialViewpoint = _navisworks.CaptureViewpointCopy())
                     {
                         try
@@ -526,7 +526,7 @@ namespace Lanrilor.Bcf.Navisworks
                     var importer = new BcfZipService(_repository.AssetsPath);
                     BcfImportResult result = importer.Import(dialog.FileName);
 
-                    // N-08 : un GUID déjà présent est régénéré pour éviter que deux
+                    // Un GUID déjà présent est régénéré pour éviter que deux
                     // sujets distincts ne soient fusionnés.
                     foreach (BcfTopic topic in result.Topics)
                     {
