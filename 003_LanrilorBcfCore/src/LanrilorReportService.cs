@@ -486,16 +486,15 @@ namespace Lanrilor.Bcf.Core
             LanrilorReportOptions options)
         {
             var openTopics = topics.Count(t => IsOpen(t.Status));
-            var inProgresTopics = topics.Count(t => string.Equals(t.Status, "InProgress", StringComparison.OrdinalIgnoreCase));
-            var openStatusTotal = Math.Max(0, openTopics - inProgresTopics);
+            var inProgressTopics = topics.Count(t => string.Equals(t.Status, "InProgress", StringComparison.OrdinalIgnoreCase));
+            var openStatusTotal = Math.Max(0, openTopics - inProgressTopics);
             var criticalTopics = topics.Count(t => string.Equals(t.Priority, "Critical", StringComparison.OrdinalIgnoreCase));
             var highTopics = topics.Count(t => string.Equals(t.Priority, "High", StringComparison.OrdinalIgnoreCase));
             var normalTopics = topics.Count(t => string.Equals(t.Priority, "Normal", StringComparison.OrdinalIgnoreCase));
-            var lowPriorityTopics = Math.Max(0, topics.Count - criticalTopics - highTopics - normalTopics);
+            var otherPriorityTopics = Math.Max(0, topics.Count - criticalTopics - highTopics - normalTopics);
             var resolvedClosedTopics = topics.Count(t => !IsOpen(t.Status));
             var overdueTopics = topics.Count(t => IsOpen(t.Status) && t.DueDate != null && ProjectDay(t.DueDate.Value) < ProjectDay(DateTime.UtcNow));
-            var closedTopics = topics.Count - openTopics;
-            var resolutionRate = topics.Count == 0 ? 0 : (int)Math.Round(closedTopics * 100.0 / topics.Count);
+            var resolutionRate = topics.Count == 0 ? 0 : (int)Math.Round(resolvedClosedTopics * 100.0 / topics.Count);
             var groupingMode = options?.GroupingMode ?? LanrilorReportGrouping.None;
             var groups = LanrilorReportGroupingService.Groups(topics, groupingMode);
             var summaryGroupMode = groupingMode == LanrilorReportGrouping.None
@@ -602,14 +601,14 @@ table{font-size:9.5pt;line-height:1.4;table-layout:fixed}th,td{padding:2.5mm 2mm
             sb.Append("<div class='charts'>");
             AppendDonutChart(sb, "Répartition par statut", topics.Count, new[] {
                 Tuple.Create("Ouverts", openStatusTotal, "#f59e0b"),
-                Tuple.Create("En cours", inProgresTopics, "#1d6a73"),
+                Tuple.Create("En cours", inProgressTopics, "#1d6a73"),
                 Tuple.Create("Résolus / fermés", resolvedClosedTopics, "#157347")
             });
             AppendDonutChart(sb, "Répartition par priorité", topics.Count, new[] {
                 Tuple.Create("Critiques", criticalTopics, "#b42318"),
                 Tuple.Create("Élevées", highTopics, "#f59e0b"),
                 Tuple.Create("Normales", normalTopics, "#1d6a73"),
-                Tuple.Create("Autres", lowPriorityTopics, "#94a3b8")
+                Tuple.Create("Autres", otherPriorityTopics, "#94a3b8")
             });
             var lotColors = new[] { "#123f45", "#f59e0b", "#1d6a73", "#7c8fa3", "#b45309", "#4f6d7a", "#8a6d3b" };
             var lotGroups = topics.GroupBy(t => string.IsNullOrWhiteSpace(t.Lot) ? "Lot non renseigné" : t.Lot)

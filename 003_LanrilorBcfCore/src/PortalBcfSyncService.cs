@@ -922,8 +922,8 @@ namespace Lanrilor.Bcf.Core
         /// </summary>
         public static string BuildPublicationJsonForDiagnostics(string projectId, string metronomeId, string sessionId, string sessionName, BcfProjectStore store, string assetsPath)
         {
-            var noAssets = new Dictionary<string, PendingAsset>(StringComparer.OrdinalIgnoreCase);
-            return BuildPayload(projectId, metronomeId, sessionId, sessionName, store, assetsPath, 1, DateTime.UtcNow, "Diagnostic LANRILOR", noAssets);
+            var discardedAssets = new Dictionary<string, PendingAsset>(StringComparer.OrdinalIgnoreCase);
+            return BuildPayload(projectId, metronomeId, sessionId, sessionName, store, assetsPath, 1, DateTime.UtcNow, "Diagnostic LANRILOR", discardedAssets);
         }
 
         /// <summary>

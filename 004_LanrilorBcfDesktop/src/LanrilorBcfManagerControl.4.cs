@@ -95,7 +95,7 @@ namespace Lanrilor.Bcf.Desktop
 
         // The key joins path and title with "|", e.g. "D:\Projet\Tour.ifc|Tour". A null path gives
         // "|Tour", so unsaved documents are still told apart by title.
-        string resolvantKey =
+        string documentKey =
             (_host.DocumentPath ?? string.Empty) + "|" +
             (_host.DocumentTitle ?? string.Empty);
         // The label prefers the file name from the path. An empty path yields an empty name, which
@@ -118,7 +118,7 @@ namespace Lanrilor.Bcf.Desktop
         // as a new document.
         bool contextChanged = !string.Equals(
             _documentKey,
-            resolvantKey,
+            documentKey,
             StringComparison.OrdinalIgnoreCase);
 
         // A manual refresh is recognised only by this exact reason text (any case). Callers must
@@ -191,7 +191,7 @@ namespace Lanrilor.Bcf.Desktop
 
         // _documentKey is updated only after loading succeeds, so if an exception is thrown above,
         // the next refresh still sees a context change and retries.
-        _documentKey = resolvantKey;
+        _documentKey = documentKey;
         _repository = repository;
         _store = store;
 

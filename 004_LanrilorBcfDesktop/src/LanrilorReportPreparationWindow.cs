@@ -126,12 +126,12 @@ namespace Lanrilor.Bcf.Desktop
                     // not changed until Apply. Only title, number, date, author, notes, closed
                     // flag and grouping are copied into the controls; participants, absentees,
                     // next-meeting fields and filters keep what the user typed.
-                    var tmp = new LanrilorReportSettings();
-                    PortalReportSyncService.ApplyTo(remote, tmp);
-                    _text["Titre"].Text = tmp.ReportTitle; _text["Indice"].Text = tmp.MeetingNumber; _date.SelectedDate = tmp.MeetingDate; _text["Établi par"].Text = tmp.PreparedBy;
-                    _text["Notes générales"].Text = tmp.GeneralNotes; _closed.IsChecked = tmp.IncludeClosedTopics;
+                    var remoteSettings = new LanrilorReportSettings();
+                    PortalReportSyncService.ApplyTo(remote, remoteSettings);
+                    _text["Titre"].Text = remoteSettings.ReportTitle; _text["Indice"].Text = remoteSettings.MeetingNumber; _date.SelectedDate = remoteSettings.MeetingDate; _text["Établi par"].Text = remoteSettings.PreparedBy;
+                    _text["Notes générales"].Text = remoteSettings.GeneralNotes; _closed.IsChecked = remoteSettings.IncludeClosedTopics;
                     _feedback.Text = "Brouillon partagé chargé — vérifiez le périmètre avant génération.";
-                    _grouping.SelectedIndex = (int)tmp.GroupingMode;
+                    _grouping.SelectedIndex = (int)remoteSettings.GroupingMode;
                 }
                 catch (Exception ex) { _feedback.Text = "Brouillon non chargé : " + ex.Message; }
                 finally { load.IsEnabled = true; }

@@ -407,9 +407,9 @@ namespace Lanrilor.Bcf.Navisworks
                 // Merges when the remote has no revision (0 or less) or a newer one. Example: last
                 // seen 12, remote 12 skips the merge; remote 13 merges and records 13; remote 0
                 // always merges and leaves 12 recorded.
-                bool hasRemoteRevision = remote.revision <= 0L || remote.revision > _lastPortalRevision;
+                bool shouldMerge = remote.revision <= 0L || remote.revision > _lastPortalRevision;
                 int reconciled = 0;
-                if (hasRemoteRevision)
+                if (shouldMerge)
                 {
                     RegisterNewPortalComments(remote, identity.Name, access);
                     reconciled += MergePortalSnapshot(remote, identity.Name);

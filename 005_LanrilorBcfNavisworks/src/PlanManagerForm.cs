@@ -175,7 +175,7 @@ namespace Lanrilor.Bcf.Navisworks
                     var index=new TextBox{Text="0",Width=100,MaxLength=80};
                     var page=new NumericUpDown{Minimum=1,Maximum=10000,Value=1};
                     panel.Controls.Add(new Label{Text="Référence du plan",AutoSize=true}); panel.Controls.Add(reference);
-                    var two=new FlowLayoutPanel{Width=430,Height=35}; two.Controls.Add(new Label{Text="Indice",AutoSize=true}); two.Controls.Add(index); two.Controls.Add(new Label{Text="Page",AutoSize=true}); two.Controls.Add(page); panel.Controls.Add(two);
+                    var indexPageRow=new FlowLayoutPanel{Width=430,Height=35}; indexPageRow.Controls.Add(new Label{Text="Indice",AutoSize=true}); indexPageRow.Controls.Add(index); indexPageRow.Controls.Add(new Label{Text="Page",AutoSize=true}); indexPageRow.Controls.Add(page); panel.Controls.Add(indexPageRow);
                     var save=new Button{Text="Enregistrer ce PDF",AutoSize=true,DialogResult=DialogResult.OK}; panel.Controls.Add(save);
                     details.Controls.Add(panel); details.AcceptButton=save;
                     if (details.ShowDialog(this)!=DialogResult.OK) return;

@@ -122,8 +122,8 @@ namespace Lanrilor.Bcf.Navisworks
                             // at 1 so it is never enlarged. Sizes are floored so rounding cannot
                             // push past either limit. The resized copy outlives the disposed
                             // source and streams.
-                            double scale2 = Math.Min(1d, Math.Min(maxDimension / (double)Math.Max(source.Width, source.Height), Math.Sqrt(24000000d / (source.Width * (double)source.Height))));
-                            return new Bitmap(source, new Size(Math.Max(1, (int)Math.Floor(source.Width * scale2)), Math.Max(1, (int)Math.Floor(source.Height * scale2))));
+                            double downscale = Math.Min(1d, Math.Min(maxDimension / (double)Math.Max(source.Width, source.Height), Math.Sqrt(24000000d / (source.Width * (double)source.Height))));
+                            return new Bitmap(source, new Size(Math.Max(1, (int)Math.Floor(source.Width * downscale)), Math.Max(1, (int)Math.Floor(source.Height * downscale))));
                         }
                     }
                 }
