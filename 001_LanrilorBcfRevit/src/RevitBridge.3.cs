@@ -404,14 +404,13 @@ internal sealed partial class RevitBridge : ILanrilorViewHost
             .Select(item =>
             {
                 // Un repère de plan doit pointer la même occurrence que la caméra BCF.
-                var hostReference = new BcfComponentReference
+                return new BcfComponentReference
                 {
                     IfcGuid = GetIfcGuid(item.SourceDocument, item.Element),
                     AuthoringToolId = item.Element.UniqueId ?? string.Empty,
                     OriginatingSystem = "Autodesk Revit;document=" + Uri.EscapeDataString(DocumentIdentity(item.SourceDocument))
                         + (item.Link is null ? string.Empty : ";link=" + Uri.EscapeDataString(item.Link.UniqueId))
                 };
-                return hostReference;
             })
             .Where(item => !string.IsNullOrWhiteSpace(item.IfcGuid) || !string.IsNullOrWhiteSpace(item.AuthoringToolId))
             .GroupBy(ComponentReferenceKey, StringComparer.OrdinalIgnoreCase)

@@ -440,33 +440,30 @@ namespace Lanrilor.Bcf.Navisworks
             // The action bar grows and shrinks with its wrapped buttons, which the outer panel's
             // AutoSize third row relies on.
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true, Padding = new Padding(18, 8, 18, 8), BackColor = Color.White, Margin = Padding.Empty };
-            // bottomActions and rightActions both refer to this same panel, so all buttons flow
-            // left to right in the order they are added: close, the hidden removal button, locate,
-            // next, previous, decision, save and refresh capture.
-            FlowLayoutPanel bottomActions = actions;
+            // All buttons flow left to right in the order they are added: close, the hidden removal
+            // button, locate, next, previous, decision, save and refresh capture.
             _deleteTopicButton = ActionButton("Clore le sujet", DeleteTopic, false, true);
-            bottomActions.Controls.Add(_deleteTopicButton);
+            actions.Controls.Add(_deleteTopicButton);
             _permanentDeleteButton = ActionButton("Retirer du registre", PermanentlyDeleteTopics, false, true);
             // The removal button starts hidden; nothing in this method shows it.
             _permanentDeleteButton.Visible = false;
-            bottomActions.Controls.Add(_permanentDeleteButton);
-            FlowLayoutPanel rightActions = actions;
+            actions.Controls.Add(_permanentDeleteButton);
             _locateTopicButton = ActionButton("Voir dans la maquette", GoToView, true, false);
             _tooltips.SetToolTip(_locateTopicButton, "Restaurer la caméra et sélectionner les objets du sujet dans Navisworks (Ctrl+Entrée)");
-            rightActions.Controls.Add(_locateTopicButton);
+            actions.Controls.Add(_locateTopicButton);
             // Next and previous move through the open topics by +1 and -1 with MoveReview.
             _nextTopicButton = ActionButton("Suivant →", bindings.OnNextReview, false, false);
             _tooltips.SetToolTip(_nextTopicButton, "Passer au prochain sujet ouvert de la liste (Ctrl+→)");
-            rightActions.Controls.Add(_nextTopicButton);
+            actions.Controls.Add(_nextTopicButton);
             _previousTopicButton = ActionButton("← Précédent", bindings.OnPreviousReview, false, false);
             _tooltips.SetToolTip(_previousTopicButton, "Revenir au sujet ouvert précédent de la liste (Ctrl+←)");
-            rightActions.Controls.Add(_previousTopicButton);
+            actions.Controls.Add(_previousTopicButton);
             _decisionButton = ActionButton("Consigner une décision", EditDecision, false, false);
-            rightActions.Controls.Add(_decisionButton);
+            actions.Controls.Add(_decisionButton);
             _saveTopicButton = ActionButton("Enregistrer", bindings.OnSaveTopic, false, false);
             _replaceCaptureButton = ActionButton("Actualiser capture/vue", ReplaceCapture, false, false);
-            rightActions.Controls.Add(_saveTopicButton);
-            rightActions.Controls.Add(_replaceCaptureButton);
+            actions.Controls.Add(_saveTopicButton);
+            actions.Controls.Add(_replaceCaptureButton);
             panel.Controls.Add(actions, 0, 2);
             return panel;
         }
