@@ -3,6 +3,7 @@
  * on the request the same limit, aborting the request when it runs out.
  */
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Lanrilor.Bcf.Core
@@ -16,11 +17,16 @@ namespace Lanrilor.Bcf.Core
         /// </summary>
         internal static async Task<T> WithTimeout<T>(this Task<T> task, HttpWebRequest request)
         {
-            if (await Task.WhenAny(task, Task.Delay(request.Timeout)).ConfigureAwait(false) != task)
+            // The delay is cancelled once the call ends, so no timer outlives it.
+            using (var delay = new CancellationTokenSource())
             {
-                request.Abort();
-                _ = task.ContinueWith(failed => failed.Exception, TaskContinuationOptions.OnlyOnFaulted);
-                throw new WebException("Le portail ne répond pas.", WebExceptionStatus.Timeout);
+                if (await Task.WhenAny(task, Task.Delay(request.Timeout, delay.Token)).ConfigureAwait(false) != task)
+                {
+                    request.Abort();
+                    _ = task.ContinueWith(failed => failed.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                    throw new WebException("Le portail ne répond pas.", WebExceptionStatus.Timeout);
+                }
+                delay.Cancel();
             }
             return await task.ConfigureAwait(false);
         }
