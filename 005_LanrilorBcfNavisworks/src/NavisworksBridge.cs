@@ -1197,9 +1197,8 @@ namespace Lanrilor.Bcf.Navisworks
             {
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 var payload = serializer.Deserialize<ClipPlaneSetPayload>(json);
-                var rawSet = serializer.DeserializeObject(json) as IDictionary<string, object>;
-                if (payload?.Planes == null ||
-                    (rawSet != null && rawSet.TryGetValue("Enabled", out var setEnabled) && setEnabled is bool setFlag && !setFlag))
+                // A set that says it is switched off cuts nothing, whatever its planes say.
+                if (payload?.Planes == null || payload.Enabled == false)
                 {
                     return new List<BcfClippingPlane>();
                 }
@@ -1390,7 +1389,8 @@ namespace Lanrilor.Bcf.Navisworks
         {
             public string Type { get; set; }
             public int Version { get; set; }
-            public bool Enabled { get; set; }
+            /// <summary>Null when the host's string has no set-level flag.</summary>
+            public bool? Enabled { get; set; }
             public List<ClipPlanePayload> Planes { get; set; }
         }
         private sealed class ClipPlanePayload
