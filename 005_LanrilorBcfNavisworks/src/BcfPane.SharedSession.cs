@@ -151,9 +151,9 @@ namespace Lanrilor.Bcf.Navisworks
                     try { LoadMetronomeCatalog(false); } finally { EndBusy(); }
                 }
                 // The phase loader looks up the portal access entry whose id matches the chosen
-                // project. The catalogue only contains projects with such an entry, because
-                // LoadMetronomeCatalog filters it that way.
-                using (var dialog = new BcfSessionDialog(_glideProjects, preferredProjectId ?? _store?.GlideProjectId, CanCurrentUserManageProject, project => _portalSync.GetPhasesAsync(_portalIdentity, _portalIdentity.Projects.First(access => access.MetronomeId == project.Id)), _store?.Phase))
+                // project, ignoring case as the catalogue filter does. The catalogue only contains
+                // projects with such an entry, because LoadMetronomeCatalog filters it that way.
+                using (var dialog = new BcfSessionDialog(_glideProjects, preferredProjectId ?? _store?.GlideProjectId, CanCurrentUserManageProject, project => _portalSync.GetPhasesAsync(_portalIdentity, _portalIdentity.Projects.First(access => string.Equals(access.MetronomeId, project.Id, StringComparison.OrdinalIgnoreCase))), _store?.Phase))
                 {
                     // Cancelling keeps whatever session was already open.
                     if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return _workspace != null;

@@ -182,6 +182,15 @@ namespace Lanrilor.Bcf.Tests.Navisworks
         }
 
         [Fact]
+        public void APhaseOpensWhenTheCatalogueWritesTheProjectIdInAnotherCase()
+        {
+            string projects = Path.Combine(_root, "Projects.csv");
+            File.WriteAllText(projects, File.ReadAllText(Environment.GetEnvironmentVariable("METRONOME_PROJECTS")).Replace("MTR-0417,", "mtr-0417,"));
+            Environment.SetEnvironmentVariable("METRONOME_PROJECTS", projects);
+            RunWindow(() => OpenPhase("claire.martin@example.test", "Synthese-2041"));
+        }
+
+        [Fact]
         public async Task AfterAClickOnACommentAnotherTopicStillLoads()
         {
             await PublishTopics(new BcfTopic { Index = 1, Title = "Réservation gaine" }, new BcfTopic { Index = 2, Title = "Trémie dalle" });
