@@ -79,8 +79,8 @@ namespace Lanrilor.Bcf.Navisworks
         private bool _topicDirty;
         private int _snapshotLoadVersion;
         /// <summary>
-        /// Set on the first InitializeProject call, before the identity check. A failed first
-        /// attempt is therefore never re-run by that method, and later calls take its short path.
+        /// Set by InitializeProject once the identity check succeeds, so a failed attempt is re-run
+        /// by the next call and only a signed-in call lets later calls take its short path.
         /// </summary>
         private bool _initialized;
         private bool _documentEventsAttached;
@@ -262,16 +262,17 @@ namespace Lanrilor.Bcf.Navisworks
 
         /// <summary>
         /// Returns false only when the portal identity cannot be confirmed, or when a document is
-        /// open but no session workspace exists. A second call returns true if a workspace is
-        /// loaded or no document is open, so it gives an open document without a session as false.
+        /// open but no session workspace exists. A call after a signed-in one returns true if a
+        /// workspace is loaded or no document is open, so it gives an open document without a
+        /// session as false.
         /// </summary>
         public bool InitializeProject()
         {
             if (_initialized) return _workspace != null || !_navisworks.HasDocument;
-            _initialized = true;
-            // Document events are attached only after the identity check succeeds. A failed first
-            // call leaves them detached, and later calls never attach them.
+            // Document events are attached only after the identity check succeeds. Until then the
+            // pane is not initialized, so the next call asks again and activation stays idle.
             if (!EnsurePortalIdentity()) return false;
+            _initialized = true;
             AttachDocumentEvents();
             // With no document open, the empty state is shown and the call counts as a success.
             if (!_navisworks.HasDocument)

@@ -191,6 +191,20 @@ namespace Lanrilor.Bcf.Tests.Navisworks
         }
 
         [Fact]
+        public void AfterACancelledSignInTheToolsButtonOpensNoSession()
+        {
+            RunWindow(async () =>
+            {
+                SynchronizationContext.Current.Post(state => new NavisworksDesktopHostAdapter().OpenAdditionalTools(), null);
+                Click(await Await("CONNEXION"), "Quitter");
+                await Until(() => Window("CONNEXION") == null, "sign-in closed");
+                SynchronizationContext.Current.Post(state => new NavisworksDesktopHostAdapter().OpenAdditionalTools(), null);
+                await Task.Delay(1500);
+                Assert.Null(Window("SESSION BCF"));
+            });
+        }
+
+        [Fact]
         public async Task AfterAClickOnACommentAnotherTopicStillLoads()
         {
             await PublishTopics(new BcfTopic { Index = 1, Title = "Réservation gaine" }, new BcfTopic { Index = 2, Title = "Trémie dalle" });
